@@ -18,7 +18,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
-using System.Windows.Threading;
 using Microsoft.Win32;
 
 public partial class MainForm : Form

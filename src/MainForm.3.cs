@@ -36,7 +36,6 @@ using CheckBox = System.Windows.Forms.CheckBox;
 using NumericUpDown = System.Windows.Forms.NumericUpDown;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using FontSmoothing = System.Windows.Forms.FontSmoothing;
 using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
 using Cursor = System.Windows.Forms.Cursor;

@@ -13,8 +13,6 @@ using System.Security.Principal;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Forms;
-using WpfColor = System.Windows.Media.Color;
-using WpfMediaColorConverter = System.Windows.Media.ColorConverter;
 
 public partial class MainForm : Form {
     private void ShowStorageRecoveryNoticeIfNeeded() {

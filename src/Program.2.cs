@@ -21,16 +21,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
 using WinForms = System.Windows.Forms;
-using WinMedia = System.Windows.Media;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfPanel = System.Windows.Controls.Panel;
-using WpfSlider = System.Windows.Controls.Slider;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTextBox = System.Windows.Controls.TextBox;
 using Microsoft.Win32;
 
 public partial class MainForm : WinForms.Form

@@ -482,7 +482,7 @@ public partial class MainForm : Form {
         string error;
         CaptureWorkStatus status = captureQueue.Poll(out sample, out error);
         if (status == CaptureWorkStatus.Running) return;
-        if (status == CaptureWorkStatus.NoWork) {
+        if (status == CaptureWorkStatus.Idle) {
             if (!captureQueue.IsBusy) {
                 capturePollTimer.Stop();
                 UpdateCaptureHealthTestUi();

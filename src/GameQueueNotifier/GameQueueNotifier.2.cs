@@ -14,8 +14,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
-namespace GameQueueNotifier
-{
 public interface IShellHookRegistration
 {
     int RegisterMessage();
@@ -496,6 +494,4 @@ public sealed class NativeChoiceFilter
             } catch (InvalidOperationException) { }
         }
     }
-}
-
 }

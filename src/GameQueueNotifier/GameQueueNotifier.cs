@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-namespace GameQueueNotifier {
 /// <summary>
 /// Value stays within [Minimum, MaxValue], where MaxValue is Maximum - LargeChange + 1. Maximum is
 /// the last content index and LargeChange the page that is visible. For example, with Minimum 0,
@@ -835,5 +834,4 @@ public sealed class GqnTextScrollBinding {
         scrollBar.Visible = canScroll;
         if (scrollBar.Visible) scrollBar.BringToFront();
     }
-}
 }

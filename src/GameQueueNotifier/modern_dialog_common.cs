@@ -6,8 +6,6 @@
  * keeps the arrow, Home and End keys for itself. Default actions requested through accessibility
  * are marshaled back to the thread that created the button before the click runs.
  */
-namespace GameQueueNotifier
-{
 public static class GqnAccessibility
 {
     public static void SetName(System.Windows.Forms.Control control, string name)
@@ -122,5 +120,4 @@ public sealed class GqnTabHeaderButton : System.Windows.Forms.Button
         // A disabled header ignores the default action.
         if (this.Enabled) PerformClick();
     }
-}
 }
