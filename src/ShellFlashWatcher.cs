@@ -105,7 +105,12 @@ public sealed class ShellFlashWatcher : NativeWindow, IDisposable
         if (registered) return true;
         try
         {
-            if (Handle == IntPtr.Zero) CreateHandle(new CreateParams());
+            if (Handle == IntPtr.Zero)
+            {
+                CreateParams parameters = new CreateParams();
+                parameters.Caption = "";
+                CreateHandle(parameters);
+            }
             int message = registration.RegisterMessage();
             if (message == 0)
             {

@@ -10,14 +10,7 @@ using System.Runtime.InteropServices;
 
 public sealed class TaskbarWindowInfo
 {
-    private readonly int processId;
-
-    private TaskbarWindowInfo(int processId)
-    {
-        this.processId = processId;
-    }
-
-    public int ProcessId { get { return processId; } }
+    public int ProcessId { get; set; }
 
     [DllImport("user32.dll")]
     private static extern bool IsWindow(IntPtr window);
@@ -36,7 +29,9 @@ public sealed class TaskbarWindowInfo
             if (!IsWindow(window)) return null;
             int processId;
             if (GetWindowThreadProcessId(window, out processId) == 0 || processId <= 0) return null;
-            return new TaskbarWindowInfo(processId);
+            TaskbarWindowInfo info = new TaskbarWindowInfo();
+            info.ProcessId = processId;
+            return info;
         }
         catch
         {
