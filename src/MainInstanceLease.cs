@@ -1,0 +1,43 @@
+/*
+ * The single-instance lease: a lock on the first byte of instance.lock in the program's folder,
+ * held until Dispose. A file lock holds across processes on Windows and under Mono alike, and the
+ * system releases it when its holder ends. IsOwner is false when another process holds it; the
+ * constructor throws when the lock file cannot be opened at all.
+ */
+using System;
+using System.IO;
+
+public sealed class MainInstanceLease : IDisposable
+{
+    private FileStream stream;
+
+    public MainInstanceLease()
+    {
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "instance.lock");
+        FileStream opened = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+        try
+        {
+            opened.Lock(0, 1);
+            stream = opened;
+        }
+        catch (IOException)
+        {
+            opened.Dispose();
+        }
+    }
+
+    public bool IsOwner
+    {
+        get { return stream != null; }
+    }
+
+    public void Dispose()
+    {
+        FileStream held = stream;
+        stream = null;
+        if (held == null) return;
+        try { held.Unlock(0, 1); }
+        catch { }
+        held.Dispose();
+    }
+}
