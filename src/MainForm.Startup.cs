@@ -170,7 +170,6 @@ public partial class MainForm
         startupStartMinimized = command.StartMinimized;
         startupMuteGameOnLaunch = command.MuteGameOnLaunch;
         startupRequestResolved = false;
-        startedFromGameAutomation = true;
         if (!command.StartMinimized)
         {
             if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
