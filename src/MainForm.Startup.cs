@@ -181,21 +181,24 @@ public partial class MainForm
     /// <summary>
     /// Builds the command a helper's launch report stands for, from the exact program's saved
     /// automation settings: only its identity is taken from the report. False when the report is
-    /// incomplete, the settings cannot be read, or opening GQN on game start is off.
+    /// incomplete or no longer matches a running launch, the settings cannot be read, or opening
+    /// GQN on game start is off.
     /// </summary>
     private bool TryApplySavedHelperCommand(GameLaunchCommand command, out GameLaunchCommand savedCommand)
     {
         savedCommand = null;
-        if (command == null || command.ActivateOnly || !AutomaticLaunchIdentity.IsComplete(command)) return false;
-        string name = NormalizeProcessName(command.ProcessName);
-        AppProfile automation = automationProfileStore.Load(name, command.ExecutablePath);
+        GameLaunchCommand bound;
+        // Only a report of a launch that is still running, as reported, is acted on.
+        if (command == null || command.ActivateOnly || !AutomaticLaunchIdentity.IsComplete(command) || !AutomaticLaunchIdentity.TryBind(command, out bound)) return false;
+        string name = NormalizeProcessName(bound.ProcessName);
+        AppProfile automation = automationProfileStore.Load(name, bound.ExecutablePath);
         if (!automationProfileStore.StorageHealthy || automation == null || !automation.AutoLaunchNotifierOnGameStart) return false;
         savedCommand = new GameLaunchCommand
         {
             ProcessName = name,
-            ProcessId = command.ProcessId,
-            StartUtcTicks = command.StartUtcTicks,
-            ExecutablePath = ProgramIdentity.NormalizePath(command.ExecutablePath),
+            ProcessId = bound.ProcessId,
+            StartUtcTicks = bound.StartUtcTicks,
+            ExecutablePath = ProgramIdentity.NormalizePath(bound.ExecutablePath),
             AutoMonitor = automation.AutoMonitorOnGameStart,
             StartMinimized = !automation.StartMinimizedOnGameStart.HasValue || automation.StartMinimizedOnGameStart.Value,
             MuteGameOnLaunch = automation.MuteGameOnLaunch
