@@ -18,7 +18,7 @@ public partial class MainForm
     /// <summary>
     /// Starts on the pending request: logs a minimized start, begins the launch mute, then tries
     /// to resolve the game and leaves the resolve timer running when it is not there yet. Returns
-    /// true when the game was selected at once.
+    /// true when the request settled at once.
     /// </summary>
     private bool TryHandleStartupRequest()
     {
@@ -52,8 +52,9 @@ public partial class MainForm
 
     /// <summary>
     /// Returns true once the request is settled: its game selected, or given up because the game
-    /// stopped running or monitoring was started by hand. A complete request matches only its exact launch; a name-only request
-    /// takes the best-scoring visible window of that name (and path, when one was given).
+    /// stopped running or monitoring was started by hand. A complete request matches only its
+    /// exact launch; a name-only request takes the best-scoring visible window of that name (and
+    /// path, when one was given).
     /// </summary>
     private bool ResolveStartupRequest()
     {
