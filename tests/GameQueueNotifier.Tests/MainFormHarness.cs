@@ -1,0 +1,96 @@
+// Test helper: runs the program's own MainForm in a temporary application folder (with the built
+// assets beside it, as the build puts them beside the exe), pumps its messages, finds its controls
+// by their text, and answers the modal dialogs it opens while recording their texts.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+
+public sealed class MainFormHarness : IDisposable
+{
+    public readonly string AppDirectory;
+    public MainForm Form;
+    public readonly List<string> DialogTexts = new List<string>();
+    private readonly Timer dialogAnswerer = new Timer();
+
+    public MainFormHarness()
+    {
+        AppDirectory = Path.Combine(Path.GetTempPath(), "gqn-form-" + Guid.NewGuid().ToString("N"));
+        CopyDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets"), Path.Combine(AppDirectory, "assets"));
+        dialogAnswerer.Interval = 100;
+        dialogAnswerer.Tick += delegate { AnswerDialogs(); };
+        dialogAnswerer.Start();
+    }
+
+    private static void CopyDirectory(string source, string target)
+    {
+        Directory.CreateDirectory(target);
+        foreach (string file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+        foreach (string folder in Directory.GetDirectories(source)) CopyDirectory(folder, Path.Combine(target, Path.GetFileName(folder)));
+    }
+
+    /// <summary>Creates and shows the main window as Main does, then lets its Shown work run.</summary>
+    public MainForm Open(string autoGameName = "", bool autoMonitor = false, bool startMinimized = false, bool mute = false)
+    {
+        Form = new MainForm(AppDirectory, autoGameName, autoMonitor, startMinimized, mute);
+        Form.Show();
+        Pump(600);
+        return Form;
+    }
+
+    public static void Pump(int milliseconds)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        do
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(10);
+        } while (watch.ElapsedMilliseconds < milliseconds);
+    }
+
+    /// <summary>Closes every other open form (a modal dialog) with its first button, recording its texts.</summary>
+    private void AnswerDialogs()
+    {
+        List<Form> openForms = new List<Form>();
+        foreach (Form open in Application.OpenForms) openForms.Add(open);
+        foreach (Form open in openForms)
+        {
+            if (open == Form || open is MainForm || !open.Modal) continue;
+            List<string> texts = new List<string>();
+            foreach (Control control in All<Control>(open)) if (!(control is Button) && !string.IsNullOrWhiteSpace(control.Text)) texts.Add(control.Text);
+            DialogTexts.Add(string.Join(" | ", texts.ToArray()));
+            open.DialogResult = DialogResult.OK;
+        }
+    }
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            T match = child as T;
+            if (match != null) yield return match;
+            foreach (T inner in All<T>(child)) yield return inner;
+        }
+    }
+
+    /// <summary>The control of type T whose text is exactly the given text.</summary>
+    public T Find<T>(string text) where T : Control
+    {
+        foreach (T control in All<T>(Form)) if (control.Text == text) return control;
+        throw new InvalidOperationException("No " + typeof(T).Name + " with text \"" + text + "\".");
+    }
+
+    public void Dispose()
+    {
+        dialogAnswerer.Stop();
+        dialogAnswerer.Dispose();
+        if (Form != null && !Form.IsDisposed)
+        {
+            Form.Close();
+            Pump(100);
+            Form.Dispose();
+        }
+        try { Directory.Delete(AppDirectory, true); } catch { }
+    }
+}
