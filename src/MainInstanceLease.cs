@@ -1,8 +1,10 @@
 /*
- * The single-instance lease: a lock on the first byte of instance.lock in the program's folder,
- * held until Dispose. A file lock holds across processes on Windows and under Mono alike, and the
- * system releases it when its holder ends. IsOwner is false when another process holds it; the
- * constructor throws when the lock file cannot be opened at all.
+ * The single-instance lease: a lock on the first byte of a lock file named after this copy's
+ * executable in the user's temp folder (not the program's folder, so that a copy in a read-only
+ * folder still starts and shows its storage warning), held until Dispose. A file lock holds
+ * across processes on Windows and under Mono alike, and the system releases it when its holder
+ * ends. IsOwner is false when another process holds it; the constructor throws when the lock file
+ * cannot be opened at all.
  */
 using System;
 using System.IO;
@@ -13,7 +15,8 @@ public sealed class MainInstanceLease : IDisposable
 
     public MainInstanceLease()
     {
-        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "instance.lock");
+        string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameQueueNotifier.exe");
+        string path = Path.Combine(Path.GetTempPath(), LocalCommandChannel.PipeName(exePath) + ".lock");
         FileStream opened = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
         try
         {
