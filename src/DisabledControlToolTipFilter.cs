@@ -70,7 +70,8 @@ public sealed class DisabledControlToolTipFilter : IMessageFilter, IDisposable
 
     /// <summary>
     /// Descends from the form through the visible children under the point, so controls inside
-    /// group boxes and panels are found; returns the deepest one if it is disabled.
+    /// group boxes and panels are found; returns the deepest one, or the NumericUpDown a part
+    /// belongs to, if it is disabled.
     /// </summary>
     private Control DisabledControlAt(Point screenPoint)
     {
@@ -83,6 +84,8 @@ public sealed class DisabledControlToolTipFilter : IMessageFilter, IDisposable
             found = child;
             parent = child;
         }
+        // The text box and buttons of a NumericUpDown are its parts: the reason is the control's.
+        while (found != null && found.Parent is UpDownBase) found = found.Parent;
         return found != null && !found.Enabled ? found : null;
     }
 

@@ -67,7 +67,7 @@ public partial class MainForm : Form {
         stage2ConfiguredExecutablePath = "";
         stage2VisualConfiguredExecutablePath = "";
         stage2SeparateVisualCheck.Checked = false;
-        stage2ThresholdNumeric.Value = Convert.ToDecimal(0.8);
+        stage2ThresholdNumeric.Value = 8.0m;
         stage2IntervalNumeric.Value = 500;
         // The region is emptied and the baseline disposed before the label update, so the label
         // reflects that no region is set.
@@ -88,7 +88,7 @@ public partial class MainForm : Form {
         // Called after the automation flag is cleared and the script text emptied, so the launch
         // script controls match the restored values.
         UpdateLaunchScriptUi();
-        thresholdNumeric.Value = Convert.ToDecimal(0.8);
+        thresholdNumeric.Value = 8.0m;
         intervalNumeric.Value = 500;
         showLiveDifferenceCheck.Checked = true;
         UpdateLiveDifferenceVisibility();
