@@ -180,7 +180,7 @@ public class DetectionJobTests
             Call(form, "OnStage2ApplicationTextEdited", application, EventArgs.Empty);
             Call(form, "OnStage2ApplicationNameValidated", application, EventArgs.Empty);
             Assert.Equal("Other", application.Text);
-            Assert.NotNull(harness.Find<Label>("Stage 2 area: not selected"));
+            Assert.Equal(Rectangle.Empty, Get<Rectangle>(form, "relativeStage2ScreenRegion"));
             Assert.Contains("\"Stage2ProcessName\":\"Other\"", Profiles(harness));
             Assert.Contains("\"Stage2VisualProcessName\":\"Other\"", Profiles(harness));
         }
