@@ -1551,6 +1551,9 @@ public partial class MainForm : Form
         // construction.
         logScrollBinding = new GqnTextScrollBinding(logBox, logScrollBar);
 
+        // A hidden page is not docked yet: it takes the host's size first, so the right-anchored
+        // buttons of its cards keep their places once it is shown.
+        infoTab.Bounds = pageHostPanel.ClientRectangle;
         Panel infoTabLayout = new Panel();
         infoTabLayout.Dock = DockStyle.Fill;
         infoTabLayout.Padding = new Padding(16);

@@ -502,14 +502,16 @@ public partial class MainForm : Form {
     }
 
     /// <summary>
-    /// Retranslates every stored tooltip from English and skips disposed controls. It then rebuilds
-    /// the accessible descriptions, which reuse the same text.
+    /// Retranslates every stored tooltip, and the plain description that repeats it, from English
+    /// and skips disposed controls. It then rebuilds the fuller descriptions of the registered
+    /// controls, which reuse the same text.
     /// </summary>
     private void RefreshLocalizedToolTips() {
         if (helpToolTip == null) return;
         foreach (KeyValuePair<Control,string> pair in localizedToolTips) {
             if (pair.Key == null || pair.Key.IsDisposed) continue;
             helpToolTip.SetToolTip(pair.Key, T(pair.Value));
+            pair.Key.AccessibleDescription = T(pair.Value);
         }
         RefreshAccessibleDescriptions();
     }
