@@ -1,4 +1,5 @@
-// Jobs 5-8: language, appearance, activity log and the Info tab, driven through the real MainForm.
+// Jobs 5-8 (language, appearance, activity log, Info tab) driven through the real MainForm, then
+// the rules they rest on: a missing language file and the path masking of diagnostics.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -146,5 +147,30 @@ public class WindowJobTests
             MainFormHarness.Pump(200);
             Assert.Throws<InvalidOperationException>(delegate { harness.Find<Button>("Got it"); });
         }
+    }
+
+    [Fact]
+    public void MissingLanguageFileShowsEnglishWarnsAndKeepsTheChoiceForTheNextStart()
+    {
+        using (MainFormHarness harness = OpenPastQuickStart())
+        {
+            File.Delete(Path.Combine(harness.AppDirectory, "assets", "languages", "de.json"));
+            Commit(harness, "de");
+            Assert.NotNull(harness.Find<Button>("START MONITORING"));
+            Assert.Single(harness.DialogTexts);
+            Assert.Contains("Could not load de.json.", harness.DialogTexts[0]);
+            Assert.Contains("\"Language\":\"de\"", Settings(harness));
+            Reopen(harness);
+            Assert.Equal(2, harness.DialogTexts.Count);
+        }
+    }
+
+    [Fact]
+    public void DiagnosticsMaskPrivateFoldersOnlyAsWholePaths()
+    {
+        MethodInfo mask = typeof(MainForm).GetMethod("MaskPrivatePath", BindingFlags.Static | BindingFlags.NonPublic);
+        Func<string, string> masked = delegate(string text) { return (string)mask.Invoke(null, new object[] { text, @"C:\Games\GQN\", "<app-folder>" }); };
+        Assert.Equal(@"saved <app-folder>\a.png and <app-folder>", masked(@"saved c:/games/gqn\a.png and C:\Games\GQN"));
+        Assert.Equal(@"C:\Games\GQNx\a.png", masked(@"C:\Games\GQNx\a.png"));
     }
 }
