@@ -435,8 +435,10 @@ public partial class MainForm : WinForms.Form
 
                 string storedPath = Path.Combine("assets", "sounds", "custom", finalFileName);
                 // Rebuilds both sound lists so the new file appears in each, and selects it only
-                // in the target combo.
+                // in the target combo. The list refresh holds autosave off, so the new choice is
+                // saved here like any other edit.
                 RefreshAllSoundChoices(target, stage, storedPath);
+                AutoSaveCurrentProfile(this, EventArgs.Empty);
                 Log("Imported custom notification sound: " + storedPath + ".");
             }
             catch (Exception ex)
@@ -454,6 +456,7 @@ public partial class MainForm : WinForms.Form
         // Passing the default path makes the list select its first entry, which is always this
         // stage's default.
         RefreshSoundChoices(target, stage, DefaultSoundPath(stage));
+        AutoSaveCurrentProfile(this, EventArgs.Empty);
         Log("Stage " + stage + " notification sound restored to default.");
     }
 
