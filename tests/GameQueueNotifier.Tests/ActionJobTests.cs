@@ -20,26 +20,6 @@ public class ActionJobTests : IDisposable
         game.Dispose();
     }
 
-    private ProcessItem GameItem()
-    {
-        return new ProcessItem { ProcessId = game.Id, ProcessName = game.ProcessName, WindowTitle = "Queue game",
-            StartUtcTicks = game.StartTime.ToUniversalTime().Ticks, ExecutablePath = ProgramIdentity.FromProcess(game) };
-    }
-
-    private void SelectGame()
-    {
-        foreach (ComboBox combo in MainFormHarness.All<ComboBox>(harness.Form))
-        {
-            if (combo.Items.Count == 0 || !"Start a game or application, then select it here".Equals(combo.Items[0])) continue;
-            ProcessItem item = GameItem();
-            combo.Items.Add(item);
-            combo.SelectedItem = item;
-            MainFormHarness.Pump(200);
-            return;
-        }
-        throw new InvalidOperationException("No process list.");
-    }
-
     private string LogText()
     {
         MainFormHarness.Pump(300);
@@ -76,9 +56,9 @@ public class ActionJobTests : IDisposable
     public void StageActionsStopTheFlashUnmuteOnlyTheGamePlayTheSoundAndNotify()
     {
         harness.Open();
-        SelectGame();
+        harness.SelectGame(game);
         harness.Find<CheckBox>("Show a Windows notification when a stage is detected").Checked = true;
-        ProcessItem item = GameItem();
+        ProcessItem item = MainFormHarness.GameItem(game);
         Session gameSession = Owned(item.ProcessId, item.StartUtcTicks);
         Session otherSession = Owned(item.ProcessId + 1, 0);
 
@@ -100,12 +80,12 @@ public class ActionJobTests : IDisposable
     public void MuteButtonMutesTheSelectedGameAndClosingRestoresWhatGqnMuted()
     {
         harness.Open();
-        SelectGame();
+        harness.SelectGame(game);
         harness.Find<Button>("Mute").PerformClick();
         // Core Audio is absent here, so no session changes.
         Assert.Contains("Manual mute requested for sleep. Audio sessions changed: 0.", LogText());
 
-        ProcessItem item = GameItem();
+        ProcessItem item = MainFormHarness.GameItem(game);
         Session muted = Owned(item.ProcessId, item.StartUtcTicks);
         harness.Form.Close();
         MainFormHarness.Pump(200);
@@ -117,7 +97,7 @@ public class ActionJobTests : IDisposable
     public void GqnClosesWhenTheSelectedGameExitsWithTheSettingOn()
     {
         harness.Open();
-        SelectGame();
+        harness.SelectGame(game);
         CloseReason reason = CloseReason.None;
         // Application.Exit is kept from ending the test run; the reason shows it was called.
         harness.Form.FormClosing += delegate(object sender, FormClosingEventArgs e)
@@ -160,7 +140,7 @@ public class ActionJobTests : IDisposable
     {
         CopyHelper();
         harness.Open();
-        SelectGame();
+        harness.SelectGame(game);
         harness.Find<CheckBox>("Open Game Queue Notifier when this game starts").Checked = true;
         harness.Find<CheckBox>("Mute this game when Game Queue Notifier opens automatically").Checked = true;
         MainFormHarness.Pump(4000);
@@ -188,7 +168,7 @@ public class ActionJobTests : IDisposable
     [Fact]
     public void HelperLaunchReportStartsTheGameRequestWithTheSavedAutomation()
     {
-        ProcessItem item = GameItem();
+        ProcessItem item = MainFormHarness.GameItem(game);
         File.WriteAllText(Path.Combine(harness.AppDirectory, "automation-profiles.json"),
             "{\"Profiles\":[{\"ProcessName\":\"sleep\",\"ExecutablePath\":\"" + item.ExecutablePath + "\",\"AutoLaunchNotifierOnGameStart\":true,\"MuteGameOnLaunch\":true}]}");
         // This test process reports as the helper recorded in watcher.pid.

@@ -30,20 +30,12 @@ public class DetectionJobTests
     }
 
     /// <summary>Adds this process to the application list as RefreshProcessList would, and selects it.</summary>
-    private static MainForm SelectGame(MainForm form, string detectionMode)
+    private static MainForm SelectGame(MainFormHarness harness, string detectionMode)
     {
-        ComboBox processes = Get<ComboBox>(form, "processCombo");
-        using (Process self = Process.GetCurrentProcess())
-        {
-            ProcessItem item = new ProcessItem();
-            item.ProcessId = self.Id;
-            item.ProcessName = self.ProcessName;
-            item.StartUtcTicks = self.StartTime.ToUniversalTime().Ticks;
-            item.ExecutablePath = ProgramIdentity.FromProcess(self);
-            processes.SelectedIndex = processes.Items.Add(item);
-        }
-        Choose(Get<ComboBox>(form, "detectorCombo"), detectionMode);
-        return form;
+        if (harness.Form == null) harness.Open();
+        using (Process self = Process.GetCurrentProcess()) harness.SelectGame(self);
+        Choose(Get<ComboBox>(harness.Form, "detectorCombo"), detectionMode);
+        return harness.Form;
     }
 
     /// <summary>The area as the region picker saves it, and the frame a finished capture hands on.</summary>
@@ -66,7 +58,7 @@ public class DetectionJobTests
         {
             MainForm form = harness.Open();
             Assert.Equal(8.0m, Get<NumericUpDown>(form, "thresholdNumeric").Value);
-            SelectGame(form, "Taskbar Flash");
+            SelectGame(harness, "Taskbar Flash");
             Button area = harness.Find<Button>("Choose Area to Monitor");
             Assert.False(area.Enabled || harness.Find<Button>("Run capture test").Enabled);
             Choose(Get<ComboBox>(form, "detectorCombo"), Visual);
@@ -80,7 +72,7 @@ public class DetectionJobTests
     {
         using (MainFormHarness harness = new MainFormHarness())
         {
-            MainForm form = SelectGame(harness.Open(), Visual);
+            MainForm form = SelectGame(harness, Visual);
             CaptureBaseline(form, new Rectangle(10, 20, 40, 30));
             Assert.Contains("Baseline captured successfully.", LogText(form));
             string png = Assert.Single(Directory.GetFiles(Path.Combine(harness.AppDirectory, "baselines")));
@@ -100,7 +92,7 @@ public class DetectionJobTests
     {
         using (MainFormHarness harness = new MainFormHarness())
         {
-            MainForm form = SelectGame(harness.Open(), Visual);
+            MainForm form = SelectGame(harness, Visual);
             Set(form, "relativeScreenRegion", new Rectangle(0, 0, 20, 20));
             harness.Find<Button>("Settings").PerformClick();
             harness.Find<Button>("Run capture test").PerformClick();
@@ -115,7 +107,7 @@ public class DetectionJobTests
     {
         using (MainFormHarness harness = new MainFormHarness())
         {
-            MainForm form = SelectGame(harness.Open(), Visual);
+            MainForm form = SelectGame(harness, Visual);
             CaptureBaseline(form, new Rectangle(0, 0, 16, 16));
             harness.Find<Button>("START MONITORING").PerformClick();
             MainFormHarness.Pump(800);
@@ -135,7 +127,7 @@ public class DetectionJobTests
     {
         using (MainFormHarness harness = new MainFormHarness())
         {
-            MainForm form = SelectGame(harness.Open(), Visual);
+            MainForm form = SelectGame(harness, Visual);
             harness.Find<CheckBox>("Use a second detection stage").Checked = true;
             CaptureBaseline(form, new Rectangle(0, 0, 16, 16));
             harness.Find<Button>("START MONITORING").PerformClick();
@@ -165,7 +157,7 @@ public class DetectionJobTests
     {
         using (MainFormHarness harness = new MainFormHarness())
         {
-            MainForm form = SelectGame(harness.Open(), "Taskbar Flash");
+            MainForm form = SelectGame(harness, "Taskbar Flash");
             harness.Find<CheckBox>("Use a second detection stage").Checked = true;
             Choose(Get<ComboBox>(form, "stage2DetectionCombo"), Visual);
             CheckBox separate = harness.Find<CheckBox>("Use a different monitored area for Stage 2");

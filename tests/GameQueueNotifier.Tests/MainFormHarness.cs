@@ -12,6 +12,10 @@ public sealed class MainFormHarness : IDisposable
     public readonly string AppDirectory;
     public MainForm Form;
     public readonly List<string> DialogTexts = new List<string>();
+    /// <summary>While set, modal dialogs are left to the test.</summary>
+    public bool HoldDialogs;
+    /// <summary>When set, a question with a Yes button is answered Yes rather than OK.</summary>
+    public bool AnswerYes;
     private readonly Timer dialogAnswerer = new Timer();
 
     public MainFormHarness()
@@ -52,6 +56,7 @@ public sealed class MainFormHarness : IDisposable
     /// <summary>Closes every other open form (a modal dialog) with its first button, recording its texts.</summary>
     private void AnswerDialogs()
     {
+        if (HoldDialogs) return;
         List<Form> openForms = new List<Form>();
         foreach (Form open in Application.OpenForms) openForms.Add(open);
         foreach (Form open in openForms)
@@ -60,8 +65,31 @@ public sealed class MainFormHarness : IDisposable
             List<string> texts = new List<string>();
             foreach (Control control in All<Control>(open)) if (!(control is Button) && !string.IsNullOrWhiteSpace(control.Text)) texts.Add(control.Text);
             DialogTexts.Add(string.Join(" | ", texts.ToArray()));
-            open.DialogResult = DialogResult.OK;
+            bool hasYes = false;
+            foreach (Button button in All<Button>(open)) if (button.DialogResult == DialogResult.Yes) hasYes = true;
+            open.DialogResult = AnswerYes && hasYes ? DialogResult.Yes : DialogResult.OK;
         }
+    }
+
+    /// <summary>A running process stands for the game: it goes into the application list as RefreshProcessList would put it (Mono lists none), and is selected.</summary>
+    public ProcessItem SelectGame(Process game)
+    {
+        ProcessItem item = GameItem(game);
+        foreach (ComboBox games in All<ComboBox>(Form))
+        {
+            if (games.Items.Count == 0 || !"Start a game or application, then select it here".Equals(games.Items[0])) continue;
+            games.Items.Add(item);
+            games.SelectedItem = item;
+            Pump(300);
+            return item;
+        }
+        throw new InvalidOperationException("No application list.");
+    }
+
+    public static ProcessItem GameItem(Process game)
+    {
+        return new ProcessItem { ProcessId = game.Id, ProcessName = game.ProcessName, WindowTitle = "Queue game",
+            StartUtcTicks = game.StartTime.ToUniversalTime().Ticks, ExecutablePath = ProgramIdentity.FromProcess(game) };
     }
 
     public static IEnumerable<T> All<T>(Control root) where T : Control

@@ -6,7 +6,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -16,26 +15,14 @@ public class ProfileJobTests
     private const string MuteCheck = "Mute the selected application when monitoring starts";
 
     /// <summary>
-    /// Runs the action answering Yes to the program's Yes/No questions (the harness answers OK, which
-    /// they take as No) and OK to its messages, recording their texts as the harness does; the
-    /// harness's own answerer pauses meanwhile, as both would race for the same dialog.
+    /// Runs the action answering Yes to the program's Yes/No questions (the harness otherwise answers
+    /// OK, which they take as No) and OK to its messages.
     /// </summary>
     private static void AnsweringYes(MainFormHarness harness, Action action)
     {
-        Timer harnessAnswerer = (Timer)typeof(MainFormHarness).GetField("dialogAnswerer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(harness);
-        Timer yes = new Timer { Interval = 50 };
-        yes.Tick += delegate
-        {
-            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-            {
-                harness.DialogTexts.Add(string.Join(" | ", MainFormHarness.All<Control>(open).Where(c => !(c is Button) && c.Text != "").Select(c => c.Text).ToArray()));
-                open.DialogResult = MainFormHarness.All<Button>(open).Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK;
-            }
-        };
-        harnessAnswerer.Stop();
-        yes.Start();
+        harness.AnswerYes = true;
         try { action(); MainFormHarness.Pump(300); }
-        finally { yes.Dispose(); harnessAnswerer.Start(); }
+        finally { harness.AnswerYes = false; }
     }
 
     private static ProcessItem RunningGame()

@@ -4,7 +4,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -96,11 +95,7 @@ public class SoundJobTests : IDisposable
         game = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
         // Until the new process has started the program, its name and path are not yet the game's.
         MainFormHarness.Pump(300);
-        ComboBox games = harness.Find<ComboBox>("Start a game or application, then select it here");
-        ProcessItem item = new ProcessItem { ProcessId = game.Id, ProcessName = game.ProcessName, WindowTitle = "Queue game",
-            StartUtcTicks = game.StartTime.ToUniversalTime().Ticks, ExecutablePath = ProgramIdentity.FromProcess(game) };
-        games.Items.Add(item);
-        games.SelectedItem = item;
+        harness.SelectGame(game);
     }
 
     private string SavedProfiles()
@@ -120,8 +115,7 @@ public class SoundJobTests : IDisposable
     /// </summary>
     private void Import(ComboBox soundCombo, string file)
     {
-        Timer answerer = (Timer)typeof(MainFormHarness).GetField("dialogAnswerer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(harness);
-        answerer.Stop();
+        harness.HoldDialogs = true;
         Timer typist = new Timer { Interval = 50 };
         typist.Tick += delegate
         {
@@ -137,7 +131,7 @@ public class SoundJobTests : IDisposable
         typist.Start();
         Click(soundCombo, "Import...");
         typist.Dispose();
-        answerer.Start();
+        harness.HoldDialogs = false;
     }
 
     [Fact]
