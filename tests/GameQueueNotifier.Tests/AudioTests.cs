@@ -22,7 +22,8 @@ public class AudioTests
         return message;
     }
 
-    private static short[] Samples(string wavPath)
+    /// <summary>The 16-bit samples of a WAV file's data chunk.</summary>
+    internal static short[] Samples(string wavPath)
     {
         byte[] file = File.ReadAllBytes(wavPath);
         int position = 12;

@@ -2,6 +2,7 @@
 // audio output and alert volume, and the test buttons. The winmm stand-in writes what each output
 // last played to $GQN_WINMM_OUT/outputN.wav (output 0 is also the default output).
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
@@ -36,21 +37,11 @@ public class SoundJobTests : IDisposable
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "sounds", name);
     }
 
-    private static short[] Samples(string wavPath)
-    {
-        byte[] file = File.ReadAllBytes(wavPath);
-        int position = 12;
-        while (System.Text.Encoding.ASCII.GetString(file, position, 4) != "data") position += 8 + BitConverter.ToInt32(file, position + 4);
-        short[] samples = new short[BitConverter.ToInt32(file, position + 4) / 2];
-        Buffer.BlockCopy(file, position + 8, samples, 0, samples.Length * 2);
-        return samples;
-    }
-
     /// <summary>Asserts that the output holds the sound's samples scaled to the volume.</summary>
     private void AssertPlayed(int output, string sound, int volume)
     {
-        short[] source = Samples(sound);
-        short[] played = Samples(Path.Combine(outputs, "output" + output + ".wav"));
+        short[] source = AudioTests.Samples(sound);
+        short[] played = AudioTests.Samples(Path.Combine(outputs, "output" + output + ".wav"));
         Assert.Equal(source.Length, played.Length);
         for (int i = 0; i < source.Length; i++) Assert.True(Math.Abs(source[i] * volume / 100 - played[i]) <= 1, "sample " + i);
     }
@@ -110,22 +101,33 @@ public class SoundJobTests : IDisposable
     }
 
     /// <summary>
-    /// Answers the Import dialog as a user does: types the file's name and presses Open. The
-    /// harness's own dialog answerer would close it first, so it waits meanwhile.
+    /// Answers the Import dialog as a user does: types the file's folder, then its name, pressing
+    /// Open each time. The harness's own dialog answerer would close it first, so it waits meanwhile.
     /// </summary>
     private void Import(ComboBox soundCombo, string file)
     {
         harness.HoldDialogs = true;
         Timer typist = new Timer { Interval = 50 };
+        bool typed = false;
         typist.Tick += delegate
         {
-            foreach (Form open in Application.OpenForms)
+            List<Form> modal = new List<Form>();
+            foreach (Form open in Application.OpenForms) if (open.Modal) modal.Add(open);
+            foreach (Form open in modal)
             {
-                if (!open.Modal || open.Text != "Import custom notification sound") continue;
-                typist.Stop();
-                foreach (ComboBox name in MainFormHarness.All<ComboBox>(open)) if (name.GetType() == typeof(ComboBox) && name.DropDownStyle == ComboBoxStyle.DropDown) name.Text = file;
-                foreach (Button button in MainFormHarness.All<Button>(open)) if (button.Text == "Open") button.PerformClick();
+                if (open.Text == "Import custom notification sound") continue;
+                // A message the file dialog brings up is answered, so the test cannot hang on it.
+                open.DialogResult = DialogResult.OK;
                 return;
+            }
+            foreach (Form open in modal)
+            {
+                // The file's folder first: the folder the dialog remembers from an earlier run may be gone.
+                string text = typed ? file : Path.GetDirectoryName(file);
+                typed = true;
+                foreach (ComboBox name in MainFormHarness.All<ComboBox>(open)) if (name.GetType() == typeof(ComboBox) && name.DropDownStyle == ComboBoxStyle.DropDown) name.Text = text;
+                // Pressed after this tick, so that a message the press brings up is answered too.
+                foreach (Button button in MainFormHarness.All<Button>(open)) if (button.Text == "Open") open.BeginInvoke(new MethodInvoker(button.PerformClick));
             }
         };
         typist.Start();
