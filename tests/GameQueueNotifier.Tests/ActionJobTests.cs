@@ -187,7 +187,7 @@ public class ActionJobTests : IDisposable
         string log = LogText();
         Assert.Contains("Received game-start automation from the background helper for sleep.", log);
         Assert.Contains("Automatic game start: sleep is running, but its visible main window is not ready yet.", log);
-        Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(log, "Automatic startup: mute-on-game-start enabled for sleep.").Count);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "Automatic startup: mute-on-game-start enabled for sleep."));
         Assert.False((bool)Field("startupAutoMonitor"));
     }
 }

@@ -40,7 +40,7 @@ public class StorageTests : IDisposable
         Assert.Equal("Light", second.Load().Theme);
         Assert.True(second.StorageHealthy);
         Assert.True(second.RecoveredFromBackup);
-        Assert.Equal(0, Directory.GetFiles(dir, "*.tmp").Length);
+        Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public class StorageTests : IDisposable
         Assert.Equal(8.5m, loaded.ScreenThreshold);
         Assert.Equal(new Rectangle(1, 2, 30, 40), loaded.ScreenRegion.ToRectangle());
         Assert.False(loaded.CloseNotifierWhenGameExits.HasValue);
-        Assert.Equal(1, profiles.LoadAll().Profiles.Count);
+        Assert.Single(profiles.LoadAll().Profiles);
 
         ManualPresetStore presets = new ManualPresetStore(FileIn("manual-presets.json"));
         Assert.True(presets.Save("game", "Ranked", profile));
