@@ -18,8 +18,8 @@ using System.Web.Script.Serialization;
 
 public static class LocalCommandChannel
 {
-    public const int ProtocolVersion = 2;
-    public const int MaxFrameBytes = 8192;
+    private const int ProtocolVersion = 2;
+    private const int MaxFrameBytes = 8192;
 
     public static string Encode(LocalCommandEnvelope envelope)
     {
@@ -128,7 +128,7 @@ public static class LocalCommandChannel
 
     /// <summary>
     /// Sends the command under one new request id, retrying that id until waitMs has passed;
-    /// true only when the server answered that it accepted the command.
+    /// true only when the server answered within that time that it accepted the command.
     /// </summary>
     public static bool TrySend(GameLaunchCommand command, string serverExePath, int waitMs)
     {
@@ -138,7 +138,6 @@ public static class LocalCommandChannel
         try
         {
             frame = Encoding.UTF8.GetBytes(Encode(envelope));
-            if (frame.Length > MaxFrameBytes) return false;
         }
         catch
         {
@@ -152,11 +151,14 @@ public static class LocalCommandChannel
             if (remaining <= 0) return false;
             try
             {
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous))
                 {
                     pipe.Connect(remaining);
                     WriteFrame(pipe, frame);
-                    if (pipe.ReadByte() == 1) return true;
+                    byte[] answer = new byte[1];
+                    IAsyncResult read = pipe.BeginRead(answer, 0, 1, null, null);
+                    if (!read.AsyncWaitHandle.WaitOne(Math.Max(0, waitMs - (int)clock.ElapsedMilliseconds))) return false;
+                    if (pipe.EndRead(read) == 1 && answer[0] == 1) return true;
                 }
             }
             catch { }

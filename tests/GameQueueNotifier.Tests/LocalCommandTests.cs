@@ -1,11 +1,12 @@
 // Jobs 2 and 3: the startup command line, the local command channel and its inbox, the server,
 // the single-instance lease and binding a launch to its live process. A small probe program,
-// compiled beside the test assembly, plays the second copy of GQN.
+// compiled beside the test assembly, holds the lease as another copy of GQN would.
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CSharp;
 using Xunit;
@@ -156,15 +157,8 @@ public class LocalCommandTests
     private const string ProbeSource = @"
 public static class LocalCommandProbe
 {
-    public static void Main(string[] args)
+    public static void Main()
     {
-        if (args[0] == ""send"")
-        {
-            GameLaunchCommand command = new GameLaunchCommand();
-            command.ProcessName = ""Probe"";
-            System.Console.WriteLine(LocalCommandChannel.TrySend(command, args[1], 10000));
-            return;
-        }
         using (MainInstanceLease lease = new MainInstanceLease())
         {
             System.Console.WriteLine(lease.IsOwner);
@@ -183,11 +177,10 @@ public static class LocalCommandProbe
         return exe;
     });
 
-    private static Process StartProbe(string arguments)
+    private static Process StartProbe()
     {
         bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        ProcessStartInfo start = new ProcessStartInfo(windows ? probe.Value : "mono",
-            (windows ? "" : "\"" + probe.Value + "\" ") + arguments);
+        ProcessStartInfo start = new ProcessStartInfo(windows ? probe.Value : "mono", windows ? "" : "\"" + probe.Value + "\"");
         start.UseShellExecute = false;
         start.RedirectStandardInput = true;
         start.RedirectStandardOutput = true;
@@ -202,16 +195,19 @@ public static class LocalCommandProbe
     }
 
     [Fact]
-    public void ServerHearsAnotherCopyWithItsRealProcessIdAndRefusesUntrustedPeers()
+    public void ServerRefusesUntrustedPeersAndASenderGivesUpOnASilentServer()
     {
         string serverExe = typeof(LocalCommandServer).Assembly.Location;
         string probeExe = probe.Value;
         int seenPid = 0;
+        bool hang = false;
         LocalCommandEnvelope received = null;
+        ManualResetEvent release = new ManualResetEvent(false);
         using (LocalCommandServer server = new LocalCommandServer(
             delegate(int pid)
             {
                 seenPid = pid;
+                if (hang) release.WaitOne(10000);
                 return LocalCommandChannel.IsApplicationProcess(pid, probeExe) ? LocalCommandPeerKind.Application : LocalCommandPeerKind.Untrusted;
             },
             delegate(LocalCommandEnvelope envelope, LocalCommandPeerKind kind) { received = envelope; return true; }))
@@ -222,19 +218,17 @@ public static class LocalCommandProbe
             Assert.Null(received);
             Assert.NotEqual("", server.LastError);
 
-            using (Process sender = StartProbe("send \"" + serverExe + "\""))
+            // A frozen copy accepts the connection but never answers: the sender gives up within its wait.
+            hang = true;
+            Stopwatch clock = Stopwatch.StartNew();
+            try
             {
-                try
-                {
-                    Assert.Equal("True", ReadLine(sender));
-                    Assert.Equal(sender.Id, seenPid);
-                    Assert.Equal("Probe", received.Command.ProcessName);
-                    Assert.Equal(32, received.RequestId.Length);
-                }
-                finally
-                {
-                    if (!sender.WaitForExit(10000)) sender.Kill();
-                }
+                Assert.False(LocalCommandChannel.TrySend(new GameLaunchCommand { ProcessName = "Self" }, serverExe, 1000));
+                Assert.InRange(clock.ElapsedMilliseconds, 0, 3000);
+            }
+            finally
+            {
+                release.Set();
             }
         }
     }
@@ -242,7 +236,7 @@ public static class LocalCommandProbe
     [Fact]
     public void LeaseOfOneProcessRefusesAnotherUntilItEnds()
     {
-        using (Process holder = StartProbe("lease"))
+        using (Process holder = StartProbe())
         {
             try
             {
