@@ -20,15 +20,6 @@ function Write-Log([string]$text) {
     try { [IO.File]::AppendAllText($logPath, (Get-Date -Format 'yyyy-MM-dd HH:mm:ss') + ' ' + $text + "`r`n") } catch { }
 }
 
-# One helper per folder: a second copy leaves at once.
-$sha = [Security.Cryptography.SHA256]::Create()
-$key = [BitConverter]::ToString($sha.ComputeHash([Text.Encoding]::UTF8.GetBytes($appDir.ToUpperInvariant())), 0, 8).Replace('-', '')
-$mutexName = 'Local\GameQueueNotifier.Watcher.' + $key
-$mutex = New-Object Threading.Mutex($false, $mutexName)
-try { $owned = $mutex.WaitOne(0) } catch [Threading.AbandonedMutexException] { $owned = $true }
-if (-not $owned) { exit 0 }
-
-try { if ((Get-Item -LiteralPath $logPath -ErrorAction SilentlyContinue).Length -gt 1MB) { Remove-Item -LiteralPath $logPath } } catch { }
 try {
     # Loaded from its bytes, so the running helper does not lock the program file.
     $program = [Reflection.Assembly]::Load([IO.File]::ReadAllBytes($exe))
@@ -157,4 +148,3 @@ while (Test-Path -LiteralPath $flagPath) {
     Start-Sleep -Seconds 1
 }
 Write-Log 'Helper stopped.'
-$mutex.ReleaseMutex()
