@@ -35,9 +35,6 @@ public sealed class DisabledControlToolTipFilter : IMessageFilter, IDisposable
 
     public DisabledControlToolTipFilter(Form owner, ToolTip tip, Func<Control, string> textFor)
     {
-        if (owner == null) throw new ArgumentNullException("owner");
-        if (tip == null) throw new ArgumentNullException("tip");
-        if (textFor == null) throw new ArgumentNullException("textFor");
         this.owner = owner;
         this.tip = tip;
         this.textFor = textFor;

@@ -28,8 +28,6 @@ public sealed class LocalCommandServer : IDisposable
         Func<int, LocalCommandPeerKind> authenticate,
         Func<LocalCommandEnvelope, LocalCommandPeerKind, bool> onCommand)
     {
-        if (authenticate == null) throw new ArgumentNullException("authenticate");
-        if (onCommand == null) throw new ArgumentNullException("onCommand");
         this.authenticate = authenticate;
         this.onCommand = onCommand;
         // Senders address the copy by its executable, which is this assembly.

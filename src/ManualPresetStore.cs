@@ -92,7 +92,6 @@ public class ManualPresetStore
 
     public bool Save(string processName, string presetName, AppProfile profile)
     {
-        if (profile == null) return false;
         ManualPresetContainer container = LoadAll();
         if (!StorageHealthy) return false;
         Put(container, new NamedAppPreset { ProcessName = processName, ExecutablePath = profile.ExecutablePath, PresetName = presetName, Profile = profile });

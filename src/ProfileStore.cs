@@ -73,7 +73,6 @@ public class ProfileStore
 
     public bool Save(AppProfile profile)
     {
-        if (profile == null) return false;
         ProfileContainer container = LoadAll();
         if (!StorageHealthy) return false;
         Put(container, profile);
