@@ -112,9 +112,6 @@ public static class WindowActivationTools
     private const int SwRestore = 9;
 
     [DllImport("user32.dll")]
-    private static extern bool IsIconic(IntPtr window);
-
-    [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr window, int command);
 
     [DllImport("user32.dll")]
@@ -128,7 +125,7 @@ public static class WindowActivationTools
         if (window == IntPtr.Zero) return;
         try
         {
-            if (IsIconic(window)) ShowWindow(window, SwRestore);
+            if (WindowTools.IsMinimized(window)) ShowWindow(window, SwRestore);
             SetForegroundWindow(window);
         }
         catch { }
