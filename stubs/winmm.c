@@ -15,14 +15,8 @@
 #define OUTPUTS 2
 #define WAVE_MAPPER 0xFFFFFFFFu
 #define MMSYSERR_NOERROR 0
-#define MMSYSERR_BADDEVICEID 2
-#define MMSYSERR_INVALHANDLE 5
-#define MMSYSERR_INVALPARAM 11
-#define WAVERR_BADFORMAT 32
-#define WAVERR_UNPREPARED 34
 #define WHDR_DONE 0x1
 #define WHDR_PREPARED 0x2
-#define DRV_QUERYFUNCTIONINSTANCEID (0x0800 + 17)
 #define DRV_QUERYFUNCTIONINSTANCEIDSIZE (0x0800 + 18)
 
 typedef struct {
@@ -75,9 +69,6 @@ uint32_t waveOutGetNumDevs(void)
 
 uint32_t waveOutGetDevCapsW(uintptr_t id, WAVEOUTCAPSW *caps, uint32_t size)
 {
-    if (id == WAVE_MAPPER) id = 0;
-    if (id >= OUTPUTS) return MMSYSERR_BADDEVICEID;
-    if (!caps || size < sizeof(WAVEOUTCAPSW)) return MMSYSERR_INVALPARAM;
     memset(caps, 0, sizeof(*caps));
     widen(caps->szPname, names[id], 32);
     caps->wChannels = 2;
@@ -88,27 +79,17 @@ uint32_t waveOutGetDevCapsW(uintptr_t id, WAVEOUTCAPSW *caps, uint32_t size)
 uint32_t waveOutMessage(void *hwo, uint32_t msg, uintptr_t dw1, uintptr_t dw2)
 {
     uintptr_t id = (uintptr_t)hwo;
-    if (id >= OUTPUTS) return MMSYSERR_BADDEVICEID;
     uint32_t bytes = (uint32_t)(strlen(endpoints[id]) + 1) * 2;
-    if (msg == DRV_QUERYFUNCTIONINSTANCEIDSIZE && dw1) {
-        *(uint32_t *)dw1 = bytes;
-        return MMSYSERR_NOERROR;
-    }
-    if (msg == DRV_QUERYFUNCTIONINSTANCEID && dw1 && dw2 >= bytes) {
-        widen((uint16_t *)dw1, endpoints[id], bytes / 2);
-        return MMSYSERR_NOERROR;
-    }
-    return MMSYSERR_INVALPARAM;
+    if (msg == DRV_QUERYFUNCTIONINSTANCEIDSIZE) *(uint32_t *)dw1 = bytes;
+    else widen((uint16_t *)dw1, endpoints[id], bytes / 2);
+    return MMSYSERR_NOERROR;
 }
 
 uint32_t waveOutOpen(void **phwo, uintptr_t id, const unsigned char *format, uintptr_t callback, uintptr_t instance, uint32_t flags)
 {
     (void)callback; (void)instance; (void)flags;
     if (id == WAVE_MAPPER) id = 0;
-    if (id >= OUTPUTS) return MMSYSERR_BADDEVICEID;
-    if (!phwo || !format) return MMSYSERR_INVALPARAM;
     uint16_t tag = format[0] | format[1] << 8;
-    if (tag != 1 && tag != 3 && tag != 0xFFFE) return WAVERR_BADFORMAT;
     uint32_t fmtBytes = tag == 1 ? 16 : 18 + (format[16] | format[17] << 8);
     WaveOut *out = calloc(1, sizeof(WaveOut));
     const char *dir = getenv("GQN_WINMM_OUT");
@@ -133,8 +114,6 @@ uint32_t waveOutOpen(void **phwo, uintptr_t id, const unsigned char *format, uin
 
 uint32_t waveOutPrepareHeader(void *hwo, WAVEHDR *hdr, uint32_t size)
 {
-    if (!hwo) return MMSYSERR_INVALHANDLE;
-    if (!hdr || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
     hdr->dwFlags = (hdr->dwFlags & ~WHDR_DONE) | WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
@@ -142,9 +121,6 @@ uint32_t waveOutPrepareHeader(void *hwo, WAVEHDR *hdr, uint32_t size)
 uint32_t waveOutWrite(void *hwo, WAVEHDR *hdr, uint32_t size)
 {
     WaveOut *out = hwo;
-    if (!out) return MMSYSERR_INVALHANDLE;
-    if (!hdr || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
-    if (!(hdr->dwFlags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
     if (out->file) {
         fwrite(hdr->lpData, 1, hdr->dwBufferLength, out->file);
         out->dataBytes += hdr->dwBufferLength;
@@ -155,21 +131,18 @@ uint32_t waveOutWrite(void *hwo, WAVEHDR *hdr, uint32_t size)
 
 uint32_t waveOutUnprepareHeader(void *hwo, WAVEHDR *hdr, uint32_t size)
 {
-    if (!hwo) return MMSYSERR_INVALHANDLE;
-    if (!hdr || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
     hdr->dwFlags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 uint32_t waveOutReset(void *hwo)
 {
-    return hwo ? MMSYSERR_NOERROR : MMSYSERR_INVALHANDLE;
+    return MMSYSERR_NOERROR;
 }
 
 uint32_t waveOutClose(void *hwo)
 {
     WaveOut *out = hwo;
-    if (!out) return MMSYSERR_INVALHANDLE;
     if (out->file) {
         /* The RIFF and data sizes are known only now. */
         if (out->dataBytes & 1) fputc(0, out->file);
