@@ -14,8 +14,7 @@
 #include <unistd.h>
 #include <sys/socket.h>
 
-typedef struct { uint32_t magic; int pid; } process_handle;
-#define HANDLE_MAGIC 0x47514e50u
+typedef struct { int pid; } process_handle;
 
 void *OpenProcess(uint32_t desired_access, int inherit, uint32_t pid)
 {
@@ -26,7 +25,6 @@ void *OpenProcess(uint32_t desired_access, int inherit, uint32_t pid)
     if (pid == 0 || access(path, F_OK) != 0) return NULL;
     h = malloc(sizeof *h);
     if (h == NULL) return NULL;
-    h->magic = HANDLE_MAGIC;
     h->pid = (int)pid;
     return h;
 }
@@ -34,8 +32,7 @@ void *OpenProcess(uint32_t desired_access, int inherit, uint32_t pid)
 int CloseHandle(void *handle)
 {
     process_handle *h = handle;
-    if (h == NULL || h->magic != HANDLE_MAGIC) return 0;
-    h->magic = 0;
+    if (h == NULL) return 0;
     free(h);
     return 1;
 }
@@ -74,7 +71,7 @@ int QueryFullProcessImageNameW(void *handle, uint32_t flags, uint16_t *name, uin
     uint32_t count = 0;
     ssize_t len;
     (void)flags;
-    if (h == NULL || h->magic != HANDLE_MAGIC || name == NULL || size == NULL) return 0;
+    if (h == NULL || name == NULL || size == NULL) return 0;
     if (!mono_image(h->pid, image, sizeof image)) {
         snprintf(path, sizeof path, "/proc/%d/exe", h->pid);
         if ((len = readlink(path, image, sizeof image - 1)) <= 0) return 0;
