@@ -13,7 +13,7 @@ using System.Text;
 
 public static class ProgramIdentity
 {
-    private const int ProcessQueryLimitedInformation = 0x1000;
+    private const int PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern IntPtr OpenProcess(int desiredAccess, bool inheritHandle, int processId);
@@ -67,7 +67,7 @@ public static class ProgramIdentity
         IntPtr handle = IntPtr.Zero;
         try
         {
-            handle = OpenProcess(ProcessQueryLimitedInformation, false, process.Id);
+            handle = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, process.Id);
             if (handle == IntPtr.Zero) return "";
             StringBuilder buffer = new StringBuilder(1024);
             int size = buffer.Capacity;

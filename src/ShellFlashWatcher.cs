@@ -57,8 +57,8 @@ internal sealed class ShellHookRegistration : IShellHookRegistration
 
 public sealed class ShellFlashWatcher : NativeWindow, IDisposable
 {
-    private const int HshellFlash = 0x8006;
-    private const uint FlashwStop = 0;
+    private const int HSHELL_FLASH = 0x8006;
+    private const uint FLASHW_STOP = 0;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct FLASHWINFO
@@ -136,7 +136,7 @@ public sealed class ShellFlashWatcher : NativeWindow, IDisposable
 
     protected override void WndProc(ref Message m)
     {
-        if (registered && m.Msg == shellHookMessage && (m.WParam.ToInt64() & 0xFFFF) == HshellFlash)
+        if (registered && m.Msg == shellHookMessage && (m.WParam.ToInt64() & 0xFFFF) == HSHELL_FLASH)
         {
             IntPtr window = m.LParam;
             TaskbarWindowInfo info = TaskbarWindowInfo.Read(window);
@@ -155,7 +155,7 @@ public sealed class ShellFlashWatcher : NativeWindow, IDisposable
             FLASHWINFO info = new FLASHWINFO();
             info.cbSize = (uint)Marshal.SizeOf(typeof(FLASHWINFO));
             info.hwnd = window;
-            info.dwFlags = FlashwStop;
+            info.dwFlags = FLASHW_STOP;
             FlashWindowEx(ref info);
         }
         catch { }

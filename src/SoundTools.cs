@@ -16,13 +16,13 @@ using System.Threading;
 
 public static class SoundTools
 {
-    private const uint WaveMapper = 0xFFFFFFFF;
-    private const uint DrvQueryFunctionInstanceId = 0x0800 + 17;
-    private const uint DrvQueryFunctionInstanceIdSize = 0x0800 + 18;
-    private const int WhdrDone = 0x1;
+    private const uint WAVE_MAPPER = 0xFFFFFFFF;
+    private const uint DRV_QUERYFUNCTIONINSTANCEID = 0x0800 + 17;
+    private const uint DRV_QUERYFUNCTIONINSTANCEIDSIZE = 0x0800 + 18;
+    private const int WHDR_DONE = 0x1;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WaveOutCaps
+    private struct WAVEOUTCAPSW
     {
         public ushort Mid;
         public ushort Pid;
@@ -36,7 +36,7 @@ public static class SoundTools
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct WaveHeader
+    private struct WAVEHDR
     {
         public IntPtr Data;
         public uint BufferLength;
@@ -52,7 +52,7 @@ public static class SoundTools
     private static extern uint waveOutGetNumDevs();
 
     [DllImport("winmm.dll", CharSet = CharSet.Unicode)]
-    private static extern uint waveOutGetDevCapsW(UIntPtr deviceId, ref WaveOutCaps caps, uint size);
+    private static extern uint waveOutGetDevCapsW(UIntPtr deviceId, ref WAVEOUTCAPSW caps, uint size);
 
     [DllImport("winmm.dll")]
     private static extern uint waveOutMessage(IntPtr waveOut, uint message, IntPtr param1, IntPtr param2);
@@ -87,8 +87,8 @@ public static class SoundTools
             int count = (int)waveOutGetNumDevs();
             for (int id = 0; id < count; id++)
             {
-                WaveOutCaps caps = new WaveOutCaps();
-                if (waveOutGetDevCapsW(new UIntPtr((uint)id), ref caps, (uint)Marshal.SizeOf(typeof(WaveOutCaps))) != 0) continue;
+                WAVEOUTCAPSW caps = new WAVEOUTCAPSW();
+                if (waveOutGetDevCapsW(new UIntPtr((uint)id), ref caps, (uint)Marshal.SizeOf(typeof(WAVEOUTCAPSW))) != 0) continue;
                 // An output without an endpoint id cannot be saved or resolved, so it is listed as
                 // unavailable.
                 string endpointId = EndpointIdOf(id);
@@ -106,11 +106,11 @@ public static class SoundTools
         try
         {
             Marshal.WriteInt32(size, 0);
-            if (waveOutMessage(new IntPtr(deviceId), DrvQueryFunctionInstanceIdSize, size, IntPtr.Zero) != 0) return "";
+            if (waveOutMessage(new IntPtr(deviceId), DRV_QUERYFUNCTIONINSTANCEIDSIZE, size, IntPtr.Zero) != 0) return "";
             int bytes = Marshal.ReadInt32(size);
             if (bytes < 2) return "";
             text = Marshal.AllocHGlobal(bytes);
-            if (waveOutMessage(new IntPtr(deviceId), DrvQueryFunctionInstanceId, text, new IntPtr(bytes)) != 0) return "";
+            if (waveOutMessage(new IntPtr(deviceId), DRV_QUERYFUNCTIONINSTANCEID, text, new IntPtr(bytes)) != 0) return "";
             return Marshal.PtrToStringUni(text, bytes / 2).TrimEnd('\0');
         }
         catch
@@ -192,7 +192,7 @@ public static class SoundTools
         // until the output is closed. A 16-byte PCM format chunk gets a zero cbSize.
         IntPtr formatMemory = Marshal.AllocHGlobal(Math.Max(18, format.Length));
         IntPtr data = Marshal.AllocHGlobal(Math.Max(1, samples.Length));
-        int headerSize = Marshal.SizeOf(typeof(WaveHeader));
+        int headerSize = Marshal.SizeOf(typeof(WAVEHDR));
         IntPtr header = Marshal.AllocHGlobal(headerSize);
         IntPtr waveOut = IntPtr.Zero;
         try
@@ -200,12 +200,12 @@ public static class SoundTools
             Marshal.Copy(new byte[18], 0, formatMemory, 18);
             Marshal.Copy(format, 0, formatMemory, format.Length);
             Marshal.Copy(samples, 0, data, samples.Length);
-            WaveHeader prepared = new WaveHeader();
+            WAVEHDR prepared = new WAVEHDR();
             prepared.Data = data;
             prepared.BufferLength = (uint)samples.Length;
             Marshal.StructureToPtr(prepared, header, false);
 
-            uint result = waveOutOpen(out waveOut, new UIntPtr(deviceId < 0 ? WaveMapper : (uint)deviceId), formatMemory, IntPtr.Zero, IntPtr.Zero, 0);
+            uint result = waveOutOpen(out waveOut, new UIntPtr(deviceId < 0 ? WAVE_MAPPER : (uint)deviceId), formatMemory, IntPtr.Zero, IntPtr.Zero, 0);
             if (result != 0)
             {
                 waveOut = IntPtr.Zero;
@@ -220,8 +220,8 @@ public static class SoundTools
                 {
                     int bytesPerSecond = BitConverter.ToInt32(format, 8);
                     DateTime deadline = DateTime.UtcNow.AddMilliseconds(2000 + (bytesPerSecond > 0 ? samples.Length * 1000L / bytesPerSecond : 0));
-                    int flagsOffset = Marshal.OffsetOf(typeof(WaveHeader), "Flags").ToInt32();
-                    while (!(done = (Marshal.ReadInt32(header, flagsOffset) & WhdrDone) != 0) && DateTime.UtcNow < deadline) Thread.Sleep(20);
+                    int flagsOffset = Marshal.OffsetOf(typeof(WAVEHDR), "Flags").ToInt32();
+                    while (!(done = (Marshal.ReadInt32(header, flagsOffset) & WHDR_DONE) != 0) && DateTime.UtcNow < deadline) Thread.Sleep(20);
                     if (!done) waveOutReset(waveOut);
                 }
                 waveOutUnprepareHeader(waveOut, header, (uint)headerSize);

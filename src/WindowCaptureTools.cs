@@ -15,7 +15,7 @@ using System.Runtime.InteropServices;
 
 public static class WindowCaptureTools
 {
-    private const int PwRenderFullContent = 2;
+    private const int PW_RENDERFULLCONTENT = 2;
 
     [DllImport("user32.dll")]
     private static extern bool PrintWindow(IntPtr window, IntPtr hdc, int flags);
@@ -76,7 +76,7 @@ public static class WindowCaptureTools
             using (Graphics graphics = Graphics.FromImage(whole))
             {
                 IntPtr hdc = graphics.GetHdc();
-                try { printed = PrintWindow(window, hdc, PwRenderFullContent); }
+                try { printed = PrintWindow(window, hdc, PW_RENDERFULLCONTENT); }
                 finally { graphics.ReleaseHdc(hdc); }
             }
             if (!printed) return null;

@@ -12,9 +12,9 @@ using System.Runtime.InteropServices;
 
 public static class WindowTools
 {
-    private const int GwlExStyle = -20;
-    private const int WsExToolWindow = 0x80;
-    private const int DwmwaCloaked = 14;
+    private const int GWL_EXSTYLE = -20;
+    private const int WS_EX_TOOLWINDOW = 0x80;
+    private const int DWMWA_CLOAKED = 14;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct RECT
@@ -78,7 +78,7 @@ public static class WindowTools
         try
         {
             if (!IsWindowVisible(window)) return false;
-            if ((GetWindowLong(window, GwlExStyle) & WsExToolWindow) != 0) return false;
+            if ((GetWindowLong(window, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0) return false;
         }
         catch
         {
@@ -87,7 +87,7 @@ public static class WindowTools
         try
         {
             int cloaked;
-            if (DwmGetWindowAttribute(window, DwmwaCloaked, out cloaked, sizeof(int)) == 0 && cloaked != 0) return false;
+            if (DwmGetWindowAttribute(window, DWMWA_CLOAKED, out cloaked, sizeof(int)) == 0 && cloaked != 0) return false;
         }
         catch { }
         if (!string.IsNullOrWhiteSpace(title)) return true;
@@ -109,7 +109,7 @@ public static class WindowTools
 
 public static class WindowActivationTools
 {
-    private const int SwRestore = 9;
+    private const int SW_RESTORE = 9;
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr window, int command);
@@ -125,7 +125,7 @@ public static class WindowActivationTools
         if (window == IntPtr.Zero) return;
         try
         {
-            if (WindowTools.IsMinimized(window)) ShowWindow(window, SwRestore);
+            if (WindowTools.IsMinimized(window)) ShowWindow(window, SW_RESTORE);
             SetForegroundWindow(window);
         }
         catch { }

@@ -7,7 +7,7 @@
 using System;
 
 public sealed class WheelAccumulator {
-    private const int WheelDelta = 120;
+    private const int WHEEL_DELTA = 120;
     /// <summary>
     /// Delta below one whole notch, carried to the next Step.
     /// </summary>
@@ -19,8 +19,8 @@ public sealed class WheelAccumulator {
     /// </summary>
     public int Step(int wheelDelta, int distancePerNotch) {
         remainder += wheelDelta;
-        int notches = remainder / WheelDelta;
-        remainder -= notches * WheelDelta;
+        int notches = remainder / WHEEL_DELTA;
+        remainder -= notches * WHEEL_DELTA;
         return -notches * distancePerNotch;
     }
 
