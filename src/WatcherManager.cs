@@ -80,7 +80,7 @@ public static class WatcherManager
     {
         string root = Root(appDirectory);
         string reason;
-        if (Issue(root, out reason).Length > 0) return false;
+        if (Issue(root, out reason).Length > 0) { Log(root, "The helper was not enabled: " + reason); return false; }
         try
         {
             File.WriteAllText(EnabledFlagPath(root), "");

@@ -27,16 +27,19 @@ public class WatcherManagerTests : IDisposable
     }
 
     [Fact]
-    public void EnsureEnabledRefusesAnUnverifiedHelperOrFolderAndLeavesNoState()
+    public void EnsureEnabledRefusesAnUnverifiedHelperOrFolderAndLogsOnlyTheReason()
     {
         Assert.Equal("helper", WatcherManager.SafetyIssue(dir));
         Assert.False(WatcherManager.EnsureEnabled(dir));
+        Assert.Contains("The helper file is missing", File.ReadAllText(State("watcher.log")));
         Directory.CreateDirectory(Path.Combine(dir, "helpers"));
         File.WriteAllText(Path.Combine(Path.Combine(dir, "helpers"), "GameLaunchWatcher.ps1"), "");
         Assert.Equal("folder", WatcherManager.SafetyIssue(dir));
         Assert.False(WatcherManager.EnsureEnabled(dir));
-        Assert.False(File.Exists(WatcherManager.EnabledFlagPath(dir)));
-        Assert.False(WatcherManager.HasOwnState(dir));
+        // The reason in watcher.log is all it leaves: no flag, pid, heartbeat or sign-in entry.
+        Assert.Contains("fully qualified local Windows path.", File.ReadAllText(State("watcher.log")));
+        foreach (string name in new string[] { "watcher.enabled", "watcher.heartbeat", "watcher.pid" }) Assert.False(File.Exists(State(name)));
+        Assert.False(WatcherManager.IsStartupEntryInstalled(dir));
     }
 
     [Fact]
