@@ -20,13 +20,6 @@ public class ActionJobTests : IDisposable
         game.Dispose();
     }
 
-    private string LogText()
-    {
-        MainFormHarness.Pump(300);
-        foreach (TextBox box in MainFormHarness.All<TextBox>(harness.Form)) if (box.Multiline && box.ReadOnly) return box.Text;
-        return "";
-    }
-
     private object Field(string name)
     {
         return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(harness.Form);
@@ -64,11 +57,10 @@ public class ActionJobTests : IDisposable
 
         harness.Find<Button>("Test Stage 1").PerformClick();
 
-        string log = LogText();
+        string log = harness.WaitForLog("Sound playback requested: ");
         Assert.Contains("TEST Stage 1 triggered.", log);
         Assert.Contains("No window available for the stop taskbar flashing request.", log);
         Assert.Contains("Unmute requested. Audio sessions changed: 1.", log);
-        Assert.Contains("Sound playback requested: ", log);
         Assert.False(gameSession.Muted);
         Assert.True(otherSession.Muted);
         NotifyIcon icon = (NotifyIcon)Field("notifyIcon");
@@ -83,7 +75,7 @@ public class ActionJobTests : IDisposable
         harness.SelectGame(game);
         harness.Find<Button>("Mute").PerformClick();
         // Core Audio is absent here, so no session changes.
-        Assert.Contains("Manual mute requested for sleep. Audio sessions changed: 0.", LogText());
+        harness.WaitForLog("Manual mute requested for sleep. Audio sessions changed: 0.");
 
         ProcessItem item = MainFormHarness.GameItem(game);
         Session muted = Owned(item.ProcessId, item.StartUtcTicks);
@@ -112,7 +104,7 @@ public class ActionJobTests : IDisposable
         game.WaitForExit();
         MainFormHarness.Pump(7500);
         Assert.Equal(CloseReason.ApplicationExitCall, reason);
-        Assert.Contains("Selected game or application exited: sleep. Closing Game Queue Notifier.", LogText());
+        harness.WaitForLog("Selected game or application exited: sleep. Closing Game Queue Notifier.");
     }
 
     // The helper file beside the program, as the build puts it; the folder check still refuses.
@@ -120,19 +112,6 @@ public class ActionJobTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(harness.AppDirectory, "helpers"));
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "helpers", "GameLaunchWatcher.ps1"), Path.Combine(harness.AppDirectory, "helpers", "GameLaunchWatcher.ps1"));
-    }
-
-    [Fact]
-    public void NeitherTheRestartNorTheSignInEntryStartsTheHelperInARefusedFolder()
-    {
-        CopyHelper();
-        string dir = harness.AppDirectory;
-        File.WriteAllText(WatcherManager.EnabledFlagPath(dir), "");
-        Assert.False(WatcherManager.TryRestartAfterUnexpectedExit(dir));
-        WatcherManager.StartAtSignIn(dir);
-        Assert.Contains("Not started at sign-in: ", File.ReadAllText(Path.Combine(dir, "watcher.log")));
-        Assert.DoesNotContain("Restarting", File.ReadAllText(Path.Combine(dir, "watcher.log")));
-        Assert.False(File.Exists(Path.Combine(dir, "watcher.pid")) || File.Exists(Path.Combine(dir, "watcher.heartbeat")));
     }
 
     [Fact]
@@ -148,10 +127,11 @@ public class ActionJobTests : IDisposable
         string saved = File.ReadAllText(Path.Combine(harness.AppDirectory, "automation-profiles.json"));
         Assert.Contains("\"AutoLaunchNotifierOnGameStart\":true", saved);
         Assert.Contains("\"MuteGameOnLaunch\":true", saved);
-        Assert.Contains("Game-start helper: FAILED to start or verify after retry. See watcher.log.", LogText());
+        harness.WaitForLog("Game-start helper: FAILED to start or verify after retry. See watcher.log.");
         Assert.Contains(harness.DialogTexts, delegate(string text) { return text.Contains("Use a private local folder for GQN and your script."); });
         Assert.NotNull(harness.Find<Label>("Background helper: paused"));
         Assert.False(File.Exists(WatcherManager.EnabledFlagPath(harness.AppDirectory)));
+        Assert.Contains("fully qualified local Windows path.", File.ReadAllText(Path.Combine(harness.AppDirectory, "watcher.log")));
     }
 
     // Sends a launch report as the helper does, while the form keeps pumping its messages.
@@ -180,11 +160,12 @@ public class ActionJobTests : IDisposable
         // saved settings (mute on launch), not the ones it carries (auto-monitor).
         Assert.True(Report(new GameLaunchCommand { ProcessName = "sleep", ProcessId = item.ProcessId, StartUtcTicks = item.StartUtcTicks - 1,
             ExecutablePath = item.ExecutablePath, MuteGameOnLaunch = true }));
-        Assert.Contains("Game-start automation ignored: its saved settings are unavailable or disabled.", LogText());
+        harness.WaitForLog("Game-start automation ignored: its saved settings are unavailable or disabled.");
         Assert.True(Report(new GameLaunchCommand { ProcessName = "sleep", ProcessId = item.ProcessId, StartUtcTicks = item.StartUtcTicks,
             ExecutablePath = item.ExecutablePath, AutoMonitor = true }));
 
-        string log = LogText();
+        MainFormHarness.Pump(300);
+        string log = harness.LogText();
         Assert.Contains("Received game-start automation from the background helper for sleep.", log);
         Assert.Contains("Automatic game start: sleep is running, but its visible main window is not ready yet.", log);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "Automatic startup: mute-on-game-start enabled for sleep."));

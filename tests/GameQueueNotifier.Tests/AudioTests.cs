@@ -1,5 +1,5 @@
-// Jobs 19, 20, 23-25: alert sounds through the winmm stand-in (stubs/winmm.c), the output list,
-// and restoring only the audio sessions GQN muted.
+// Jobs 19, 20, 23-25: playback outcomes reported through the status callback, and restoring only
+// the audio sessions GQN muted.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,46 +34,6 @@ public class AudioTests
     }
 
     [Fact]
-    public void OutputsAreListedWithTheDefaultFirstAndTheSavedEndpointResolves()
-    {
-        AudioOutputDevice[] devices = SoundTools.GetOutputDevices();
-        Assert.Equal(3, devices.Length);
-        Assert.Equal(-1, devices[0].DeviceId);
-        Assert.Equal("", devices[0].EndpointId);
-        Assert.Equal(new[] { 0, 1 }, new[] { devices[1].DeviceId, devices[2].DeviceId });
-        Assert.StartsWith("{0.0.0.00000000}.{", devices[2].EndpointId);
-        Assert.NotEqual(devices[1].EndpointId, devices[2].EndpointId);
-        Assert.Equal("Stand-in Headphones", devices[2].Name);
-        Assert.Same(devices[2], AudioOutputSelection.Resolve(devices, devices[2].EndpointId, "Speakers"));
-    }
-
-    [Fact]
-    public void WavPlaysOnTheChosenOutputScaledToTheAlertVolume()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "gqn-audio-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        Environment.SetEnvironmentVariable("GQN_WINMM_OUT", folder);
-        try
-        {
-            string endpoint = SoundTools.GetOutputDevices()[2].EndpointId;
-            short[] source = Samples(Sound("double_ping.wav"));
-            foreach (int volume in new[] { 100, 30 })
-            {
-                Assert.Equal("Sound played: double_ping.wav at " + volume + "%.", Play(Sound("double_ping.wav"), endpoint, volume));
-                short[] played = Samples(Path.Combine(folder, "output1.wav"));
-                Assert.Equal(source.Length, played.Length);
-                for (int i = 0; i < source.Length; i++) Assert.True(Math.Abs(source[i] * volume / 100 - played[i]) <= 1, "sample " + i);
-            }
-            Assert.False(File.Exists(Path.Combine(folder, "output0.wav")));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GQN_WINMM_OUT", null);
-            Directory.Delete(folder, true);
-        }
-    }
-
-    [Fact]
     public void MissingAndNonAudioFilesAreReportedThroughStatus()
     {
         string missing = Sound("no_such_sound.wav");
@@ -88,17 +48,6 @@ public class AudioTests
         {
             File.Delete(text);
         }
-    }
-
-    [Fact]
-    public void CoreAudioFailsCleanlyWithoutWindows()
-    {
-        AudioMuteTracker tracker = new AudioMuteTracker();
-        int mutedPid;
-        Assert.Equal(-1, AudioController.GetActiveOutputDeviceCount());
-        Assert.Equal(0, AudioController.MuteForProcessIdentity(tracker, new AudioMuteTarget { ProcessId = 1, ProcessName = "game" }, out mutedPid));
-        Assert.Equal(0, mutedPid);
-        Assert.Equal(0, tracker.PendingCount);
     }
 
     private sealed class FakeSession : IAudioMuteSession

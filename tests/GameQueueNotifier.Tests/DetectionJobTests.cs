@@ -21,7 +21,6 @@ public class DetectionJobTests
     private static void Set(MainForm form, string field, object value) { typeof(MainForm).GetField(field, Private).SetValue(form, value); }
     private static object Call(MainForm form, string method, params object[] args) { return typeof(MainForm).GetMethod(method, Private).Invoke(form, args); }
     private static void Back(MainForm form, string timestamp, int seconds) { Set(form, timestamp, Get<long>(form, timestamp) - seconds * Stopwatch.Frequency); }
-    private static string LogText(MainForm form) { return Get<TextBox>(form, "logBox").Text; }
     private static string Profiles(MainFormHarness harness) { return File.ReadAllText(Path.Combine(harness.AppDirectory, "profiles.json")); }
 
     private static void Choose(ComboBox combo, string value)
@@ -74,7 +73,7 @@ public class DetectionJobTests
         {
             MainForm form = SelectGame(harness, Visual);
             CaptureBaseline(form, new Rectangle(10, 20, 40, 30));
-            Assert.Contains("Baseline captured successfully.", LogText(form));
+            Assert.Contains("Baseline captured successfully.", harness.LogText());
             string png = Assert.Single(Directory.GetFiles(Path.Combine(harness.AppDirectory, "baselines")));
             Assert.EndsWith("__auto__stage1__area_10_20_40_30.png", png);
 
@@ -82,7 +81,7 @@ public class DetectionJobTests
             object game = processes.SelectedItem;
             processes.SelectedIndex = 0;
             processes.SelectedItem = game;
-            Assert.Contains("Loaded saved Stage 1 baseline.", LogText(form));
+            Assert.Contains("Loaded saved Stage 1 baseline.", harness.LogText());
             Assert.Equal(new Size(40, 30), Get<Bitmap>(form, "baselineBitmap").Size);
         }
     }
@@ -112,13 +111,13 @@ public class DetectionJobTests
             harness.Find<Button>("START MONITORING").PerformClick();
             MainFormHarness.Pump(800);
             Assert.Empty(harness.DialogTexts);
-            Assert.Contains("Monitoring started using " + Visual + ".", LogText(form));
+            Assert.Contains("Monitoring started using " + Visual + ".", harness.LogText());
             Assert.True(Get<Timer>(form, "screenTimer").Enabled);
             Assert.False(Get<ComboBox>(form, "detectorCombo").Enabled);
             harness.Find<Button>("STOP").PerformClick();
             Assert.False(Get<Timer>(form, "screenTimer").Enabled);
             Assert.True(harness.Find<Button>("START MONITORING").Enabled);
-            Assert.EndsWith("Monitoring stopped.", LogText(form).TrimEnd());
+            Assert.EndsWith("Monitoring stopped.", harness.LogText().TrimEnd());
         }
     }
 
@@ -134,12 +133,12 @@ public class DetectionJobTests
             Action signal = delegate { Call(form, "HandleDetection", IntPtr.Zero, false); };
 
             signal();
-            Assert.Contains("Stage 1 triggered.", LogText(form));
+            Assert.Contains("Stage 1 triggered.", harness.LogText());
             signal();
-            Assert.Contains("Detection ignored: 0 s after Stage 1 (minimum is 45 s).", LogText(form));
+            Assert.Contains("Detection ignored: 0 s after Stage 1 (minimum is 45 s).", harness.LogText());
             Back(form, "firstStageTimestamp", 100);
             signal();
-            Assert.Contains("Stage 2 triggered.", LogText(form));
+            Assert.Contains("Stage 2 triggered.", harness.LogText());
 
             // After the final stage a new Stage 1 needs 10 s; a Stage 2 past the maximum is late.
             Back(form, "lastAcceptedTimestamp", 20);
@@ -147,7 +146,7 @@ public class DetectionJobTests
             Assert.True(Get<bool>(form, "waitingForSecondStage"));
             Back(form, "firstStageTimestamp", 301);
             signal();
-            Assert.Contains("Ignored a late Stage 2 event and returned to Stage 1.", LogText(form));
+            Assert.Contains("Ignored a late Stage 2 event and returned to Stage 1.", harness.LogText());
             Assert.False(Get<bool>(form, "waitingForSecondStage"));
         }
     }

@@ -18,7 +18,7 @@ public class LanguageFileTests
 
     private static string Placeholders(string text)
     {
-        return string.Join(" ", Regex.Matches(text, @"\{\d+[^}]*\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v));
+        return string.Join(" ", Regex.Matches(text, @"\{\d+[^}]*\}").Cast<Match>().Select(delegate(Match m) { return m.Value; }).OrderBy(delegate(string v) { return v; }));
     }
 
     [Fact]
@@ -31,7 +31,8 @@ public class LanguageFileTests
         foreach (string code in codes)
         {
             Dictionary<string, string> translated = Load(code);
-            Assert.Equal(english.Keys.OrderBy(k => k, StringComparer.Ordinal), translated.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Func<string, string> key = delegate(string k) { return k; };
+            Assert.Equal(english.Keys.OrderBy(key, StringComparer.Ordinal), translated.Keys.OrderBy(key, StringComparer.Ordinal));
             foreach (KeyValuePair<string, string> pair in translated)
             {
                 Assert.False(string.IsNullOrWhiteSpace(pair.Value), code + ": " + pair.Key);

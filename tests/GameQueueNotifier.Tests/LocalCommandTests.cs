@@ -177,16 +177,6 @@ public static class LocalCommandProbe
         return exe;
     });
 
-    private static Process StartProbe()
-    {
-        bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        ProcessStartInfo start = new ProcessStartInfo(windows ? probe.Value : "mono", windows ? "" : "\"" + probe.Value + "\"");
-        start.UseShellExecute = false;
-        start.RedirectStandardInput = true;
-        start.RedirectStandardOutput = true;
-        return Process.Start(start);
-    }
-
     private static string ReadLine(Process process)
     {
         Task<string> line = process.StandardOutput.ReadLineAsync();
@@ -236,7 +226,7 @@ public static class LocalCommandProbe
     [Fact]
     public void LeaseOfOneProcessRefusesAnotherUntilItEnds()
     {
-        using (Process holder = StartProbe())
+        using (Process holder = MainFormHarness.StartProgram(probe.Value, ""))
         {
             try
             {

@@ -1,11 +1,13 @@
 // Test helper: runs the program's own MainForm in a temporary application folder (with the built
 // assets beside it, as the build puts them beside the exe), pumps its messages, finds its controls
-// by their text, and answers the modal dialogs it opens while recording their texts.
+// by their text, reads its Activity Log, and answers the modal dialogs it opens while recording their
+// texts. It also starts built programs as processes of their own.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
+using Xunit;
 
 public sealed class MainFormHarness : IDisposable
 {
@@ -35,9 +37,9 @@ public sealed class MainFormHarness : IDisposable
     }
 
     /// <summary>Creates and shows the main window as Main does, then lets its Shown work run.</summary>
-    public MainForm Open(string autoGameName = "", bool autoMonitor = false, bool startMinimized = false, bool mute = false)
+    public MainForm Open()
     {
-        Form = new MainForm(AppDirectory, autoGameName, autoMonitor, startMinimized, mute);
+        Form = new MainForm(AppDirectory, "", false, false, false);
         Form.Show();
         Pump(600);
         return Form;
@@ -71,19 +73,52 @@ public sealed class MainFormHarness : IDisposable
         }
     }
 
-    /// <summary>A running process stands for the game: it goes into the application list as RefreshProcessList would put it (Mono lists none), and is selected.</summary>
+    /// <summary>A running process stands for the game: its row is selected.</summary>
     public ProcessItem SelectGame(Process game)
     {
         ProcessItem item = GameItem(game);
+        Select(item);
+        return item;
+    }
+
+    /// <summary>The row goes into the application list as RefreshProcessList would put it (Mono lists none), and is selected.</summary>
+    public ComboBox Select(ProcessItem item)
+    {
         foreach (ComboBox games in All<ComboBox>(Form))
         {
             if (games.Items.Count == 0 || !"Start a game or application, then select it here".Equals(games.Items[0])) continue;
             games.Items.Add(item);
             games.SelectedItem = item;
             Pump(300);
-            return item;
+            return games;
         }
         throw new InvalidOperationException("No application list.");
+    }
+
+    public string LogText()
+    {
+        foreach (TextBox box in All<TextBox>(Form)) if (box.Multiline && box.ReadOnly) return box.Text;
+        return "";
+    }
+
+    /// <summary>Pumps until the Activity Log holds the text (some entries come from background threads), and returns the log.</summary>
+    public string WaitForLog(string text)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!LogText().Contains(text) && watch.ElapsedMilliseconds < 8000) Pump(50);
+        Assert.Contains(text, LogText());
+        return LogText();
+    }
+
+    /// <summary>Starts a built exe as a process of its own (through mono off Windows).</summary>
+    public static Process StartProgram(string exe, string arguments)
+    {
+        bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        ProcessStartInfo start = new ProcessStartInfo(windows ? exe : "mono", (windows ? "" : "\"" + exe + "\" ") + arguments);
+        start.UseShellExecute = false;
+        start.RedirectStandardInput = true;
+        start.RedirectStandardOutput = true;
+        return Process.Start(start);
     }
 
     public static ProcessItem GameItem(Process game)

@@ -11,7 +11,6 @@ using Xunit;
 
 public class ProfileJobTests
 {
-    private const string Placeholder = "Start a game or application, then select it here";
     private const string MuteCheck = "Mute the selected application when monitoring starts";
 
     /// <summary>
@@ -27,20 +26,7 @@ public class ProfileJobTests
 
     private static ProcessItem RunningGame()
     {
-        using (Process self = Process.GetCurrentProcess())
-        {
-            return new ProcessItem { ProcessId = self.Id, ProcessName = self.ProcessName, WindowTitle = "Lobby",
-                ExecutablePath = self.MainModule.FileName, StartUtcTicks = self.StartTime.ToUniversalTime().Ticks };
-        }
-    }
-
-    private static ComboBox Select(MainFormHarness harness, ProcessItem game)
-    {
-        ComboBox list = harness.Find<ComboBox>(Placeholder);
-        list.Items.Add(game);
-        list.SelectedItem = game;
-        MainFormHarness.Pump(300);
-        return list;
+        using (Process self = Process.GetCurrentProcess()) return MainFormHarness.GameItem(self);
     }
 
     private static string FileText(MainFormHarness harness, string name)
@@ -68,11 +54,11 @@ public class ProfileJobTests
                 ProcessName = game.ProcessName, ExecutablePath = game.ExecutablePath, MuteOnStart = true,
                 DetectionMode = "Window Region Change (Background)", ScreenThreshold = 12.5m, ScreenIntervalMs = 700 });
             harness.Open();
-            ComboBox list = Select(harness, game);
+            ComboBox list = harness.Select(game);
 
             Assert.True(harness.Find<CheckBox>(MuteCheck).Checked);
             Assert.NotNull(harness.Find<ComboBox>("Window Region Change (Background)"));
-            Assert.Contains(MainFormHarness.All<NumericUpDown>(harness.Form), n => n.Value == 12.5m);
+            Assert.Contains(MainFormHarness.All<NumericUpDown>(harness.Form), delegate(NumericUpDown n) { return n.Value == 12.5m; });
             Assert.Equal(game.ExecutablePath, Settings(harness).LastSelectedExecutablePath);
 
             harness.Find<CheckBox>("Filter unlikely applications (experimental)").Checked = true;
@@ -90,7 +76,7 @@ public class ProfileJobTests
         {
             ProcessItem game = RunningGame();
             harness.Open();
-            Select(harness, game);
+            harness.Select(game);
             harness.Find<Button>("Settings").PerformClick();
             Button restore = harness.Find<Button>("Restore defaults");
             Assert.False(restore.Enabled);
@@ -104,7 +90,7 @@ public class ProfileJobTests
             Assert.False(Saved(harness, game).MuteOnStart);
             Assert.False(harness.Find<CheckBox>(MuteCheck).Checked);
             Assert.False(restore.Enabled);
-            Assert.Contains(harness.DialogTexts, t => t.Contains("now using the default settings"));
+            Assert.Contains(harness.DialogTexts, delegate(string t) { return t.Contains("now using the default settings"); });
         }
     }
 
@@ -117,11 +103,11 @@ public class ProfileJobTests
             string key = ProgramIdentity.SettingsKey(game.ProcessName, game.ExecutablePath);
             harness.Open();
             harness.Find<CheckBox>("Automatically save settings for each application").Checked = false;
-            ComboBox list = Select(harness, game);
+            ComboBox list = harness.Select(game);
             harness.Find<Button>("Settings").PerformClick();
             Button save = harness.Find<Button>("Save preset");
             ComboBox preset = MainFormHarness.All<ComboBox>(save.Parent).Single();
-            Func<string, Button> button = text => MainFormHarness.All<Button>(save.Parent).Single(b => b.Text == text);
+            Func<string, Button> button = delegate(string text) { return MainFormHarness.All<Button>(save.Parent).Single(delegate(Button b) { return b.Text == text; }); };
             CheckBox mute = harness.Find<CheckBox>(MuteCheck);
             Assert.True(save.Enabled);
 
@@ -170,7 +156,7 @@ public class ProfileJobTests
         {
             ProcessItem game = WriteLegacySettings(harness);
             harness.Open();
-            AnsweringYes(harness, delegate { Select(harness, game); });
+            AnsweringYes(harness, delegate { harness.Select(game); });
 
             Assert.True(Saved(harness, game).MuteOnStart);
             Assert.True(harness.Find<CheckBox>(MuteCheck).Checked);
@@ -189,7 +175,7 @@ public class ProfileJobTests
         {
             ProcessItem game = WriteLegacySettings(harness);
             harness.Open();
-            ComboBox list = Select(harness, game);
+            ComboBox list = harness.Select(game);
             list.SelectedIndex = 0;
             list.SelectedItem = game;
             MainFormHarness.Pump(300);
@@ -215,7 +201,7 @@ public class ProfileJobTests
             File.Delete(settingsPath);
             File.Delete(settingsPath + ".bak");
             Directory.CreateDirectory(settingsPath);
-            AnsweringYes(harness, delegate { Select(harness, game); });
+            AnsweringYes(harness, delegate { harness.Select(game); });
 
             Assert.Equal(profiles, FileText(harness, "profiles.json"));
             Assert.Equal(presets, FileText(harness, "manual-presets.json"));

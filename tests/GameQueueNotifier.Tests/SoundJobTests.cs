@@ -11,8 +11,8 @@ using Xunit;
 public class SoundJobTests : IDisposable
 {
     private readonly string outputs = Path.Combine(Path.GetTempPath(), "gqn-sound-" + Guid.NewGuid().ToString("N"));
+    private readonly Process game = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
     private readonly MainFormHarness harness = new MainFormHarness();
-    private Process game;
 
     public SoundJobTests()
     {
@@ -23,11 +23,8 @@ public class SoundJobTests : IDisposable
     public void Dispose()
     {
         harness.Dispose();
-        if (game != null)
-        {
-            try { game.Kill(); } catch { }
-            game.Dispose();
-        }
+        try { game.Kill(); } catch { }
+        game.Dispose();
         Environment.SetEnvironmentVariable("GQN_WINMM_OUT", null);
         Directory.Delete(outputs, true);
     }
@@ -44,21 +41,6 @@ public class SoundJobTests : IDisposable
         short[] played = AudioTests.Samples(Path.Combine(outputs, "output" + output + ".wav"));
         Assert.Equal(source.Length, played.Length);
         for (int i = 0; i < source.Length; i++) Assert.True(Math.Abs(source[i] * volume / 100 - played[i]) <= 1, "sample " + i);
-    }
-
-    private string LogText()
-    {
-        foreach (TextBox box in MainFormHarness.All<TextBox>(harness.Form)) if (box.Multiline && box.ReadOnly) return box.Text;
-        return "";
-    }
-
-    /// <summary>Pumps until the log holds the text (playback reports from a background thread).</summary>
-    private string WaitForLog(string text)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!LogText().Contains(text) && watch.ElapsedMilliseconds < 8000) MainFormHarness.Pump(50);
-        Assert.Contains(text, LogText());
-        return LogText();
     }
 
     private void Show(string tab)
@@ -78,15 +60,6 @@ public class SoundJobTests : IDisposable
     {
         foreach (Button candidate in MainFormHarness.All<Button>(soundCombo.Parent)) if (candidate.Text == button) candidate.PerformClick();
         MainFormHarness.Pump(150);
-    }
-
-    /// <summary>A running program stands for the game, put into the list as RefreshProcessList would.</summary>
-    private void SelectGame()
-    {
-        game = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
-        // Until the new process has started the program, its name and path are not yet the game's.
-        MainFormHarness.Pump(300);
-        harness.SelectGame(game);
     }
 
     private string SavedProfiles()
@@ -140,7 +113,7 @@ public class SoundJobTests : IDisposable
     public void AnImportedSoundIsSelectedPreviewedAndResetToTheDefault()
     {
         harness.Open();
-        SelectGame();
+        harness.SelectGame(game);
         Show("Stage 1");
         ComboBox stage1 = SoundCombo("Default - Gentle Chime");
         ComboBox stage2 = SoundCombo("Default - Bright Chime");
@@ -154,11 +127,11 @@ public class SoundJobTests : IDisposable
         Assert.Equal("Default - Bright Chime", stage2.Text);
         Assert.Contains("sleep_stage1_ding.wav", stage2.Items[5].ToString());
         string stored = Path.Combine("assets", "sounds", "custom", "sleep_stage1_ding.wav");
-        WaitForLog("Imported custom notification sound: " + stored + ".");
+        harness.WaitForLog("Imported custom notification sound: " + stored + ".");
         Assert.Contains("\"Stage1Sound\":\"" + stored + "\"", SavedProfiles());
 
         Click(stage1, "Preview");
-        WaitForLog("Sound played: sleep_stage1_ding.wav at 100%.");
+        harness.WaitForLog("Sound played: sleep_stage1_ding.wav at 100%.");
         AssertPlayed(0, ding, 100);
 
         // A second file of the same name never replaces the first.
@@ -168,7 +141,7 @@ public class SoundJobTests : IDisposable
 
         Click(stage1, "Default");
         Assert.Equal("Default - Gentle Chime", stage1.Text);
-        WaitForLog("Stage 1 notification sound restored to default.");
+        harness.WaitForLog("Stage 1 notification sound restored to default.");
         Assert.Contains("\"Stage1Sound\":\"" + Path.Combine("assets", "sounds", "gentle_chime.wav") + "\"", SavedProfiles());
         Assert.Empty(harness.DialogTexts);
     }
@@ -193,7 +166,7 @@ public class SoundJobTests : IDisposable
 
         Show("Stage 2 (Off)");
         Click(SoundCombo("Default - Bright Chime"), "Preview");
-        WaitForLog("Sound played: bright_chime.wav at 40%.");
+        harness.WaitForLog("Sound played: bright_chime.wav at 40%.");
         AssertPlayed(1, Asset("bright_chime.wav"), 40);
         Assert.False(File.Exists(Path.Combine(outputs, "output0.wav")));
     }
@@ -206,7 +179,7 @@ public class SoundJobTests : IDisposable
         Assert.Equal("Unavailable: USB Headset", OutputCombo().Text);
         Show("Stage 1");
         Click(SoundCombo("Default - Gentle Chime"), "Preview");
-        WaitForLog("Sound playback failed: gentle_chime.wav: the selected audio output is not available.");
+        harness.WaitForLog("Sound playback failed: gentle_chime.wav: the selected audio output is not available.");
         Assert.Empty(Directory.GetFiles(outputs));
     }
 
@@ -226,12 +199,12 @@ public class SoundJobTests : IDisposable
         Show("Settings");
         harness.Find<CheckBox>("Show a Windows notification when a stage is detected").Checked = true;
         harness.Find<Button>("Test alert").PerformClick();
-        WaitForLog("Test alert started with the configured audio settings.");
-        WaitForLog("Sound played: gentle_chime.wav at 100%.");
+        harness.WaitForLog("Test alert started with the configured audio settings.");
+        harness.WaitForLog("Sound played: gentle_chime.wav at 100%.");
         AssertPlayed(0, Asset("gentle_chime.wav"), 100);
         Assert.True(BalloonShows("Game or application: Stage 1."));
 
-        SelectGame();
+        harness.SelectGame(game);
         Assert.True(testStage1.Enabled && !testStage2.Enabled);
         harness.Find<CheckBox>("Use a second detection stage").Checked = true;
         Assert.True(testStage1.Enabled && testStage2.Enabled);
@@ -239,14 +212,14 @@ public class SoundJobTests : IDisposable
 
         // With only the final stage notified, the test alert is the Stage 2 alert.
         harness.Find<Button>("Test alert").PerformClick();
-        WaitForLog("Sound played: bright_chime.wav at 100%.");
+        harness.WaitForLog("Sound played: bright_chime.wav at 100%.");
         AssertPlayed(1, Asset("bright_chime.wav"), 100);
         Assert.True(BalloonShows("sleep: Stage 2."));
 
         foreach (NumericUpDown volume in MainFormHarness.All<NumericUpDown>(OutputCombo().Parent)) volume.Value = 55;
         testStage2.PerformClick();
-        WaitForLog("TEST Stage 2 triggered.");
-        WaitForLog("Sound played: bright_chime.wav at 55%.");
+        harness.WaitForLog("TEST Stage 2 triggered.");
+        harness.WaitForLog("Sound played: bright_chime.wav at 55%.");
         AssertPlayed(1, Asset("bright_chime.wav"), 55);
     }
 }

@@ -12,14 +12,6 @@ using Xunit;
 
 public class StartupJobTests
 {
-    private static Process StartCopy(string exe, string arguments)
-    {
-        bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        ProcessStartInfo start = new ProcessStartInfo(windows ? exe : "mono", (windows ? "" : "\"" + exe + "\" ") + arguments);
-        start.UseShellExecute = false;
-        return Process.Start(start);
-    }
-
     /// <summary>A copy that waits on a dialog or runs a window never ends by itself.</summary>
     private static void AssertEndsAtOnce(Process copy)
     {
@@ -81,7 +73,7 @@ public class StartupJobTests
                 harness.Form = new MainForm(binDir, "", false, false, false);
                 harness.Form.Show();
                 MainFormHarness.Pump(600);
-                using (Process second = StartCopy(Path.Combine(binDir, "GameQueueNotifier.exe"), "--auto-game " + game + " -mutegameonlaunch 1"))
+                using (Process second = MainFormHarness.StartProgram(Path.Combine(binDir, "GameQueueNotifier.exe"), "--auto-game " + game + " -mutegameonlaunch 1"))
                 {
                     AssertEndsAtOnce(second);
                 }
@@ -109,7 +101,7 @@ public class StartupJobTests
         {
             File.Copy(typeof(MainForm).Assembly.Location, Path.Combine(dir, "GameQueueNotifier.exe"));
             File.WriteAllText(WatcherManager.EnabledFlagPath(dir), "");
-            using (Process entry = StartCopy(Path.Combine(dir, "GameQueueNotifier.exe"), "-RunLaunchWatcher"))
+            using (Process entry = MainFormHarness.StartProgram(Path.Combine(dir, "GameQueueNotifier.exe"), "-RunLaunchWatcher"))
             {
                 AssertEndsAtOnce(entry);
             }

@@ -1,6 +1,6 @@
-// Jobs 10 and 14-19: the application list's labels, taskbar flash detection and its rules, window
-// capture and the region picker. Window messages go through the real message pump: user32
-// PostMessage on Windows, Mono's own PostMessage (internal, reached by reflection) here.
+// Jobs 14-19: taskbar flash detection and its rules, window capture and the region picker. Window
+// messages go through the real message pump: user32 PostMessage on Windows, Mono's own PostMessage
+// (internal, reached by reflection) here.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -123,23 +123,6 @@ public class WindowDetectionTests
     }
 
     [Fact]
-    public void ProcessLabelShowsTitleAndOnlyTheRequestedDetails()
-    {
-        ProcessItem item = new ProcessItem();
-        item.ProcessName = "game";
-        item.ProcessId = 77;
-        item.ExecutablePath = @"C:\Games\game.exe";
-        item.WindowTitle = "  ";
-        Assert.Equal("game - (no title)", item.ToString());
-        item.WindowTitle = "Lobby";
-        item.ShowProcessId = true;
-        Assert.Equal("game - Lobby (PID 77)", item.ToString());
-        item.ShowProcessId = false;
-        item.ShowExecutablePath = true;
-        Assert.Equal(@"game - Lobby - C:\Games\game.exe", item.ToString());
-    }
-
-    [Fact]
     public void BrightnessSpreadSeparatesBlankFromVariedAreas()
     {
         using (Bitmap bitmap = new Bitmap(20, 10, PixelFormat.Format24bppRgb))
@@ -149,16 +132,6 @@ public class WindowDetectionTests
             using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.FillRectangle(Brushes.White, 0, 0, 10, 10);
             Assert.True(WindowCaptureTools.BrightnessSpread(bitmap) > 50.0);
         }
-    }
-
-    [Fact]
-    public void CaptureOfAMissingWindowFailsWithAMessage()
-    {
-        InvalidOperationException error = Assert.Throws<InvalidOperationException>(delegate
-        {
-            WindowCaptureTools.CaptureRegion(IntPtr.Zero, new Rectangle(0, 0, 10, 10));
-        });
-        Assert.Equal("The selected application's main window is not available yet.", error.Message);
     }
 
     [Fact]

@@ -103,13 +103,11 @@ public class WindowJobTests
         using (MainFormHarness harness = OpenPastQuickStart())
         {
             Dictionary<string, string> german = Language(harness, "de");
-            TextBox log = null;
-            foreach (TextBox box in MainFormHarness.All<TextBox>(harness.Form)) if (box.Multiline && box.ReadOnly) log = box;
-            Assert.Contains("Application list refreshed (visible windows: 0).", log.Text);
+            Assert.Contains("Application list refreshed (visible windows: 0).", harness.LogText());
             Commit(harness, "de");
             harness.Find<CheckBox>(german["Translate log entries"]).Checked = true;
-            Assert.Contains(string.Format(german["Application list refreshed (visible windows: {0})."], 0), log.Text);
-            Assert.Contains(german["Ready. Running applications are refreshed automatically."], log.Text);
+            Assert.Contains(string.Format(german["Application list refreshed (visible windows: {0})."], 0), harness.LogText());
+            Assert.Contains(german["Ready. Running applications are refreshed automatically."], harness.LogText());
             Assert.Contains("\"TranslateActivityLog\":true", Settings(harness));
 
             harness.Find<Button>(german["Activity Log"]).PerformClick();
