@@ -868,6 +868,22 @@ public partial class MainForm : Form
             return LogFormat("Sound playback requested: {0} at {1}%.", value, second);
         }
 
+        if (TryExtractLogValues(english, "Sound played: ", " at ", "%.", out value, out second))
+        {
+            return LogFormat("Sound played: {0} at {1}%.", value, second);
+        }
+
+        // The path, and the file name with the reason of a failure, stay as they are.
+        if (TryExtractLogValue(english, "Sound file not found: ", "", out value))
+        {
+            return LogFormat("Sound file not found: {0}", value);
+        }
+
+        if (TryExtractLogValue(english, "Sound playback failed: ", "", out value))
+        {
+            return LogFormat("Sound playback failed: {0}", value);
+        }
+
         // Same result as TryExtractLogValue with the suffix ")."; the two trailing characters are
         // cut by hand. Example: "(difference 12.5)." gives "12.5".
         if (english.StartsWith("Capture Health: frames are updating (difference ", StringComparison.Ordinal)

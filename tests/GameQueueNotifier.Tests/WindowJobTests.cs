@@ -110,6 +110,12 @@ public class WindowJobTests
             Assert.Contains(german["Ready. Running applications are refreshed automatically."], harness.LogText());
             Assert.Contains("\"TranslateActivityLog\":true", Settings(harness));
 
+            // A Test alert's entries, the sound's outcome too, show translated.
+            harness.Find<Button>(german["Settings"]).PerformClick();
+            harness.Find<Button>(german["Test alert"]).PerformClick();
+            harness.WaitForLog(german["Test alert started with the configured audio settings."]);
+            harness.WaitForLog(string.Format(german["Sound played: {0} at {1}%."], "gentle_chime.wav", 100));
+
             harness.Find<Button>(german["Activity Log"]).PerformClick();
             harness.Find<Button>(german["Copy diagnostics"]).PerformClick();
             MainFormHarness.Pump(300);
