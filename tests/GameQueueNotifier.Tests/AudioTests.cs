@@ -8,7 +8,7 @@ using Xunit;
 
 public class AudioTests
 {
-    private static string Sound(string name)
+    internal static string Sound(string name)
     {
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "sounds", name);
     }

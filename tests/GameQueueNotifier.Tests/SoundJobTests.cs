@@ -29,11 +29,6 @@ public class SoundJobTests : IDisposable
         Directory.Delete(outputs, true);
     }
 
-    private static string Asset(string name)
-    {
-        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "sounds", name);
-    }
-
     /// <summary>Asserts that the output holds the sound's samples scaled to the volume.</summary>
     private void AssertPlayed(int output, string sound, int volume)
     {
@@ -118,7 +113,7 @@ public class SoundJobTests : IDisposable
         ComboBox stage1 = SoundCombo("Default - Gentle Chime");
         ComboBox stage2 = SoundCombo("Default - Bright Chime");
         string ding = Path.Combine(outputs, "ding.wav");
-        File.Copy(Asset("double_ping.wav"), ding);
+        File.Copy(AudioTests.Sound("double_ping.wav"), ding);
 
         Import(stage1, ding);
         string custom = Path.Combine(harness.AppDirectory, "assets", "sounds", "custom");
@@ -167,7 +162,7 @@ public class SoundJobTests : IDisposable
         Show("Stage 2 (Off)");
         Click(SoundCombo("Default - Bright Chime"), "Preview");
         harness.WaitForLog("Sound played: bright_chime.wav at 40%.");
-        AssertPlayed(1, Asset("bright_chime.wav"), 40);
+        AssertPlayed(1, AudioTests.Sound("bright_chime.wav"), 40);
         Assert.False(File.Exists(Path.Combine(outputs, "output0.wav")));
     }
 
@@ -201,7 +196,7 @@ public class SoundJobTests : IDisposable
         harness.Find<Button>("Test alert").PerformClick();
         harness.WaitForLog("Test alert started with the configured audio settings.");
         harness.WaitForLog("Sound played: gentle_chime.wav at 100%.");
-        AssertPlayed(0, Asset("gentle_chime.wav"), 100);
+        AssertPlayed(0, AudioTests.Sound("gentle_chime.wav"), 100);
         Assert.True(BalloonShows("Game or application: Stage 1."));
 
         harness.SelectGame(game);
@@ -213,13 +208,13 @@ public class SoundJobTests : IDisposable
         // With only the final stage notified, the test alert is the Stage 2 alert.
         harness.Find<Button>("Test alert").PerformClick();
         harness.WaitForLog("Sound played: bright_chime.wav at 100%.");
-        AssertPlayed(1, Asset("bright_chime.wav"), 100);
+        AssertPlayed(1, AudioTests.Sound("bright_chime.wav"), 100);
         Assert.True(BalloonShows("sleep: Stage 2."));
 
         foreach (NumericUpDown volume in MainFormHarness.All<NumericUpDown>(OutputCombo().Parent)) volume.Value = 55;
         testStage2.PerformClick();
         harness.WaitForLog("TEST Stage 2 triggered.");
         harness.WaitForLog("Sound played: bright_chime.wav at 55%.");
-        AssertPlayed(1, Asset("bright_chime.wav"), 55);
+        AssertPlayed(1, AudioTests.Sound("bright_chime.wav"), 55);
     }
 }
