@@ -35,17 +35,20 @@ public static class HelperTrustPolicy
     /// <summary>
     /// Rights are unsafe if any single bit overlaps. For example, a rule granting Write plus
     /// ReadAndExecute counts for the object itself but not for an ancestor, because ancestors leave
-    /// out Write and only delete, permission-change and ownership rights count there.
+    /// out Write and only delete, permission-change and ownership rights count there. Inherit-only
+    /// rules may hold the generic bits: GENERIC_ALL (0x10000000) counts everywhere, GENERIC_WRITE
+    /// (0x40000000) where Write does.
     /// </summary>
     public static bool HasMutationRights(FileSystemRights rights, bool ancestor)
     {
         FileSystemRights dangerousRights = FileSystemRights.DeleteSubdirectoriesAndFiles |
             FileSystemRights.Delete |
             FileSystemRights.ChangePermissions |
-            FileSystemRights.TakeOwnership;
+            FileSystemRights.TakeOwnership |
+            (FileSystemRights)0x10000000;
         // FileSystemRights.Write combines several write bits (data, append, attributes, extended
         // attributes), so granting any one of them is enough to match.
-        if (!ancestor) dangerousRights |= FileSystemRights.Write;
+        if (!ancestor) dangerousRights |= FileSystemRights.Write | (FileSystemRights)0x40000000;
         return (rights & dangerousRights) != 0;
     }
 

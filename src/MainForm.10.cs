@@ -65,7 +65,7 @@ public partial class MainForm : Form
     {
         ThreadPool.QueueUserWorkItem(delegate
         {
-            Thread.Sleep(MaxActivityLogEntries);
+            Thread.Sleep(3000);
             MethodInvoker exitNow = delegate {
                 try
                 {

@@ -596,7 +596,7 @@ public partial class MainForm : Form
 
         stage1SoundText = new ComboBox();
         stage1SoundText.Dock = DockStyle.Fill;
-        stage1SoundText.Margin = new Padding(0, 3, DuplicateCooldownSeconds, 0);
+        stage1SoundText.Margin = new Padding(0, 3, 10, 0);
         stage1SoundText.DropDownStyle = ComboBoxStyle.DropDownList;
         // With IntegralHeight off, the dropdown uses exactly the 260 px DropDownHeight instead of
         // snapping to whole items.
@@ -609,7 +609,7 @@ public partial class MainForm : Form
         stage1BrowseButton = new Button();
         stage1BrowseButton.Text = T("Import...");
         stage1BrowseButton.Dock = DockStyle.Fill;
-        stage1BrowseButton.Margin = new Padding(0, 0, DuplicateCooldownSeconds, 0);
+        stage1BrowseButton.Margin = new Padding(0, 0, 10, 0);
         // Imports a file for stage 1. The "stage1" string is passed to ImportSound along with the
         // combo to refresh.
         stage1BrowseButton.Click += delegate { ImportSound(stage1SoundText, 1, "stage1"); };
@@ -618,7 +618,7 @@ public partial class MainForm : Form
         stage1DefaultSoundButton = new Button();
         stage1DefaultSoundButton.Text = T("Default");
         stage1DefaultSoundButton.Dock = DockStyle.Fill;
-        stage1DefaultSoundButton.Margin = new Padding(0, 0, DuplicateCooldownSeconds, 0);
+        stage1DefaultSoundButton.Margin = new Padding(0, 0, 10, 0);
         stage1DefaultSoundButton.Click += delegate { ResetSoundToDefault(stage1SoundText, 1); };
         stage1SoundRow.Controls.Add(stage1DefaultSoundButton, 2, 0);
 
@@ -805,7 +805,7 @@ public partial class MainForm : Form
 
         stage2SoundText = new ComboBox();
         stage2SoundText.Dock = DockStyle.Fill;
-        stage2SoundText.Margin = new Padding(0, 3, DuplicateCooldownSeconds, 0);
+        stage2SoundText.Margin = new Padding(0, 3, 10, 0);
         stage2SoundText.DropDownStyle = ComboBoxStyle.DropDownList;
         stage2SoundText.IntegralHeight = false;
         stage2SoundText.DropDownHeight = 260;
@@ -816,14 +816,14 @@ public partial class MainForm : Form
         stage2BrowseButton = new Button();
         stage2BrowseButton.Text = T("Import...");
         stage2BrowseButton.Dock = DockStyle.Fill;
-        stage2BrowseButton.Margin = new Padding(0, 0, DuplicateCooldownSeconds, 0);
+        stage2BrowseButton.Margin = new Padding(0, 0, 10, 0);
         stage2BrowseButton.Click += delegate { ImportSound(stage2SoundText, 2, "stage2"); };
         stage2SoundRow.Controls.Add(stage2BrowseButton, 1, 0);
 
         stage2DefaultSoundButton = new Button();
         stage2DefaultSoundButton.Text = T("Default");
         stage2DefaultSoundButton.Dock = DockStyle.Fill;
-        stage2DefaultSoundButton.Margin = new Padding(0, 0, DuplicateCooldownSeconds, 0);
+        stage2DefaultSoundButton.Margin = new Padding(0, 0, 10, 0);
         stage2DefaultSoundButton.Click += delegate { ResetSoundToDefault(stage2SoundText, 2); };
         stage2SoundRow.Controls.Add(stage2DefaultSoundButton, 2, 0);
 
@@ -1692,13 +1692,13 @@ public partial class MainForm : Form
         quickStartHeader.Text = T("Quick start");
         quickStartHeader.Font = new Font("Segoe UI Semibold", 11F, FontStyle.Bold);
         quickStartHeader.Location = new Point(22, 14);
-        quickStartHeader.Size = new Size(ActivityLogTrimBatch, 24);
+        quickStartHeader.Size = new Size(250, 24);
         quickStartCard.Controls.Add(quickStartHeader);
 
         Button onboardingButton = new Button();
         onboardingButton.Text = T("Show guide");
         onboardingButton.Size = new Size(90, 27);
-        onboardingButton.Location = new Point(330, DuplicateCooldownSeconds);
+        onboardingButton.Location = new Point(330, 10);
         onboardingButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         onboardingButton.Click += delegate { ShowQuickStartOnboarding(true); };
         quickStartCard.Controls.Add(onboardingButton);

@@ -332,7 +332,7 @@ public partial class MainForm : Form {
     Color text = darkTheme ? Color.FromArgb(236, 239, 244) : Color.FromArgb(31, 35, 41);
     Color muted = darkTheme ? Color.FromArgb(157, 165, 177) : Color.FromArgb(101, 110, 123);
     Color border = darkTheme ? Color.FromArgb(64, 70, 82) : Color.FromArgb(209, 215, 224);
-    Color logBack = darkTheme ? Color.FromArgb(15, 17, 21) : Color.FromArgb(ActivityLogTrimBatch, 251, 253);
+    Color logBack = darkTheme ? Color.FromArgb(15, 17, 21) : Color.FromArgb(250, 251, 253);
     this.BackColor = appBack;
     this.ForeColor = text;
     ApplyNativeTitleBarTheme();
@@ -372,7 +372,7 @@ public partial class MainForm : Form {
     Color text = darkTheme ? Color.FromArgb(236, 239, 244) : Color.FromArgb(31, 35, 41);
     Color muted = darkTheme ? Color.FromArgb(157, 165, 177) : Color.FromArgb(101, 110, 123);
     Color border = darkTheme ? Color.FromArgb(64, 70, 82) : Color.FromArgb(209, 215, 224);
-    Color logBack = darkTheme ? Color.FromArgb(15, 17, 21) : Color.FromArgb(ActivityLogTrimBatch, 251, 253);
+    Color logBack = darkTheme ? Color.FromArgb(15, 17, 21) : Color.FromArgb(250, 251, 253);
     root.ForeColor = text;
     ApplyThemeRecursive(root, appBack, surface, surface2, inputBack, text, muted, border, logBack);
   }
@@ -685,7 +685,7 @@ public partial class MainForm : Form {
       // The right edge is at least 300; with a 900-pixel-wide group it is 882, so a 150-pixel
       // status label starts at 732, and never left of 560.
       int rightEdge = Math.Max(300, processGroup.ClientSize.Width - rightMargin);
-      int gap = DuplicateCooldownSeconds;
+      int gap = 10;
       int statusWidth = LocalizedControlWidth(autosaveStatusLabel, 125, 195, 6);
       if (autosaveStatusLabel != null) {
         int statusLeft = Math.Max(560, rightEdge - statusWidth);

@@ -611,7 +611,7 @@ public partial class MainForm : Form {
             pendingWatcherSyncShowError = false;
             // A settings change can arrive while the current worker is checking the
             // last one. Re-run from the latest generation instead of dropping it.
-            if (watcherSyncWorkerRunning) { watcherSyncRerunRequested = true; return; }
+            if (watcherSyncWorkerRunning) { pendingWatcherSyncShowError = showError; watcherSyncRerunRequested = true; return; }
             watcherSyncWorkerRunning = true;
         }
         BeginWatcherSyncWorker(generation, showError);

@@ -78,7 +78,7 @@ public partial class MainForm
         // The form is hidden and given a short pause so it is not left over the window while the
         // picker covers it.
         Hide();
-        Thread.Sleep(ActivityLogTrimBatch);
+        Thread.Sleep(250);
 
         using (RegionPicker picker = new RegionPicker(T("Drag inside the selected application window. Press Esc to cancel."), windowRect))
         {

@@ -46,11 +46,11 @@ public partial class MainForm : Form {
                 && stage2MaxNumeric != null && stage2SecondsLabel != null) {
                 stage2TimingLabel.Width = LocalizedControlWidth(stage2TimingLabel, 145, 235, 4);
                 stage2MinNumeric.Left = stage2TimingLabel.Right + 7;
-                stage2TimingAndLabel.Left = stage2MinNumeric.Right + DuplicateCooldownSeconds;
+                stage2TimingAndLabel.Left = stage2MinNumeric.Right + 10;
                 int andWidth = LocalizedControlWidth(stage2TimingAndLabel, 24, 70, 2);
                 stage2TimingAndLabel.Width = andWidth;
-                stage2MaxNumeric.Left = stage2TimingAndLabel.Right + DuplicateCooldownSeconds;
-                stage2SecondsLabel.Left = stage2MaxNumeric.Right + DuplicateCooldownSeconds;
+                stage2MaxNumeric.Left = stage2TimingAndLabel.Right + 10;
+                stage2SecondsLabel.Left = stage2MaxNumeric.Right + 10;
                 // The seconds label takes the rest of the row, but at least 120.
                 stage2SecondsLabel.Width = Math.Max(120, contentWidth - stage2SecondsLabel.Left);
             }

@@ -963,7 +963,7 @@ public partial class MainForm : WinForms.Form
         }
 
         this.Hide();
-        System.Threading.Thread.Sleep(ActivityLogTrimBatch);
+        System.Threading.Thread.Sleep(250);
         using (RegionPicker picker = new RegionPicker(T("Drag inside the selected application window. Press Esc to cancel."), windowRect))
         {
             WinForms.DialogResult result = picker.ShowDialog();

@@ -26,4 +26,12 @@ public class HelperTrustPolicyTests
         Assert.True(HelperTrustPolicy.HasMutationRights(FileSystemRights.DeleteSubdirectoriesAndFiles, true));
         Assert.False(HelperTrustPolicy.HasMutationRights(FileSystemRights.ReadAndExecute, false));
     }
+
+    [Fact]
+    public void GenericWriteCountsOnTheObjectAndGenericAllEverywhere()
+    {
+        // Inherit-only entries for future children keep GENERIC_WRITE and GENERIC_ALL unmapped.
+        Assert.True(HelperTrustPolicy.HasMutationRights((FileSystemRights)0x40000000, false));
+        Assert.True(HelperTrustPolicy.HasMutationRights((FileSystemRights)0x10000000, true));
+    }
 }
