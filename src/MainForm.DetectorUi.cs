@@ -1,11 +1,11 @@
 /*
- * Enables the Detection and Stage 1 controls from the current selection, the Stage 1 method and
- * the monitoring flag, beside UpdateStage2Ui, UpdateStage2VisualUi and UpdatePostStartUi in
- * Program.2.cs. The rules follow the reasons GetDisabledControlToolTip gives for each control: the
- * area, threshold, interval and live-difference controls need a selected application watched by
- * Window Region Change; the Stage 1 actions need a selected application; and Stop taskbar flashing
- * is forced on while both stages watch the same application by taskbar flash. The capture test
- * needs a visual stage and an idle capture queue.
+ * Enables the Detection and Stage 1 controls from the current selection, the Stage 1 method and the
+ * monitoring flag, beside UpdateStage2Ui, UpdateStage2VisualUi and UpdatePostStartUi in
+ * MainForm.Stage2AndSounds.cs. The rules follow the reasons GetDisabledControlToolTip gives for
+ * each control: the area, threshold, interval and live-difference controls need a selected
+ * application watched by Window Region Change; the Stage 1 actions need a selected application; and
+ * Stop taskbar flashing is forced on while both stages watch the same application by taskbar flash.
+ * The capture test needs a visual stage and an idle capture queue.
  */
 using System;
 using System.Windows.Forms;

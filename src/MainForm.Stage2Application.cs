@@ -1,11 +1,12 @@
 /*
- * The name side of the Stage 2 application setting, beside its path-side twins in MainForm.6.cs.
- * The editable Stage 2 combo yields a process name: the picked row's name while its text is
- * unchanged, otherwise the typed text reduced to a bare process name. A pick pins that exact
- * instance (PID and start time) and records it as the configured name and path; typed text is
- * committed when the box loses focus. The Stage 2 visual target follows the Stage 2 application
- * when a different one is used and the Stage 1 application otherwise, and a Stage 2 area captured
- * for another target is dropped, under the same rule ApplyProfile uses when it loads a profile.
+ * The name side of the Stage 2 application setting, beside its path-side twins in
+ * MainForm.DefaultsAndMigration.cs. The editable Stage 2 combo yields a process name: the picked
+ * row's name while its text is unchanged, otherwise the typed text reduced to a bare process name.
+ * A pick pins that exact instance (PID and start time) and records it as the configured name and
+ * path; typed text is committed when the box loses focus. The Stage 2 visual target follows the
+ * Stage 2 application when a different one is used and the Stage 1 application otherwise, and a
+ * Stage 2 area captured for another target is dropped, under the same rule ApplyProfile uses when
+ * it loads a profile.
  */
 using System;
 using System.Drawing;
