@@ -111,7 +111,7 @@ public partial class MainForm
     {
         ProcessItem selected = processCombo == null ? null : processCombo.SelectedItem as ProcessItem;
 
-        StringBuilderCompat builder = new StringBuilderCompat();
+        StringBuilder builder = new StringBuilder();
         builder.AppendLine("Game Queue Notifier diagnostics");
         builder.AppendLine("Generated: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         builder.AppendLine("Application: " + Text);

@@ -20,10 +20,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
-using WinForms = System.Windows.Forms;
+using System.Windows.Forms;
 using Microsoft.Win32;
 
-public partial class MainForm : WinForms.Form
+public partial class MainForm : Form
 {
     private void OnStage2DetectionMethodChanged(object sender, EventArgs e)
     {
@@ -232,7 +232,7 @@ public partial class MainForm : WinForms.Form
         }
     }
 
-    private string GetSelectedSoundPath(WinForms.ComboBox target, int stage)
+    private string GetSelectedSoundPath(ComboBox target, int stage)
     {
         // Any item that is not a SoundChoice, or one with a blank path, yields the stage default.
         SoundChoice choice = target == null ? null : target.SelectedItem as SoundChoice;
@@ -240,7 +240,7 @@ public partial class MainForm : WinForms.Form
         return DefaultSoundPath(stage);
     }
 
-    private void RefreshSoundChoices(WinForms.ComboBox target, int stage, string preferredPath)
+    private void RefreshSoundChoices(ComboBox target, int stage, string preferredPath)
     {
         if (target == null) { return; }
         // The preferred path is normalized first, so old stored forms can match the current list
@@ -326,7 +326,7 @@ public partial class MainForm : WinForms.Form
         }
     }
 
-    private void RefreshAllSoundChoices(WinForms.ComboBox selectTarget, int selectStage, string selectedPath)
+    private void RefreshAllSoundChoices(ComboBox selectTarget, int selectStage, string selectedPath)
     {
         // Reads both current selections before either list is cleared, because refreshing one
         // combo empties its items.
@@ -348,16 +348,16 @@ public partial class MainForm : WinForms.Form
         return string.IsNullOrWhiteSpace(value) ? "custom" : value;
     }
 
-    private void ImportSound(WinForms.ComboBox target, int stage, string stageKey)
+    private void ImportSound(ComboBox target, int stage, string stageKey)
     {
-        using (WinForms.OpenFileDialog dialog = new WinForms.OpenFileDialog())
+        using (OpenFileDialog dialog = new OpenFileDialog())
         {
             dialog.Title = T("Import custom notification sound");
             dialog.Filter = T("Audio files (*.wav;*.mp3)|*.wav;*.mp3|WAV audio (*.wav)|*.wav|MP3 audio (*.mp3)|*.mp3");
             dialog.CheckFileExists = true;
             dialog.Multiselect = false;
             // A cancelled dialog returns without logging or changing any selection.
-            if (dialog.ShowDialog(this) != WinForms.DialogResult.OK) { return; }
+            if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
 
             try
             {
@@ -368,7 +368,7 @@ public partial class MainForm : WinForms.Form
                 // here.
                 if (!isWav && !isMp3)
                 {
-                    ShowAppDialog(T("Game Queue Notifier currently supports custom notification sounds in WAV and MP3 formats."), T("Import sound"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Information);
+                    ShowAppDialog(T("Game Queue Notifier currently supports custom notification sounds in WAV and MP3 formats."), T("Import sound"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
                 // Lower-cased, so imported files always end in ".wav" or ".mp3".
@@ -445,13 +445,13 @@ public partial class MainForm : WinForms.Form
             {
                 // Any failure, including the copy, folder creation or running out of names, is
                 // shown to the user and logged, leaving the current selection as it was.
-                ShowAppDialog(T("Could not import the sound file.") + Environment.NewLine + Environment.NewLine + ex.Message, T("Import sound"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning);
+                ShowAppDialog(T("Could not import the sound file.") + Environment.NewLine + Environment.NewLine + ex.Message, T("Import sound"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 Log("Custom sound import failed: " + ex.Message);
             }
         }
     }
 
-    private void ResetSoundToDefault(WinForms.ComboBox target, int stage)
+    private void ResetSoundToDefault(ComboBox target, int stage)
     {
         // Passing the default path makes the list select its first entry, which is always this
         // stage's default.
@@ -930,7 +930,7 @@ public partial class MainForm : WinForms.Form
         ProcessItem selected = processCombo.SelectedItem as ProcessItem;
         if (selected == null)
         {
-            ShowAppDialog(T("Start a game or application, then select it in Detection."), "Game Queue Notifier", WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Information);
+            ShowAppDialog(T("Start a game or application, then select it in Detection."), "Game Queue Notifier", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         // Sets the target name so GetTargetProcess resolves the process chosen in the list.
@@ -939,7 +939,7 @@ public partial class MainForm : WinForms.Form
         if (target == null || target.MainWindowHandle == IntPtr.Zero)
         {
             if (target != null) { target.Dispose(); }
-            ShowAppDialog(T("The selected application's main window is not available yet. Start or restore the application, then try again."), T("Window Region Detector"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning);
+            ShowAppDialog(T("The selected application's main window is not available yet. Start or restore the application, then try again."), T("Window Region Detector"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -953,12 +953,12 @@ public partial class MainForm : WinForms.Form
         // be restored first.
         if (minimizedBeforeSelection)
         {
-            ShowAppDialog(T("Restore the selected application before choosing a region. After the region and baseline are configured, background monitoring can continue while the window is covered and may also work while minimized."), T("Window Region Detector"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Information);
+            ShowAppDialog(T("Restore the selected application before choosing a region. After the region and baseline are configured, background monitoring can continue while the window is covered and may also work while minimized."), T("Window Region Detector"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         if (windowRect.IsEmpty)
         {
-            ShowAppDialog(T("Windows could not read the selected application's window position. Restore its window, wait until it has opened, then try again."), T("Window Region Detector"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning);
+            ShowAppDialog(T("Windows could not read the selected application's window position. Restore its window, wait until it has opened, then try again."), T("Window Region Detector"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -966,10 +966,10 @@ public partial class MainForm : WinForms.Form
         System.Threading.Thread.Sleep(250);
         using (RegionPicker picker = new RegionPicker(T("Drag inside the selected application window. Press Esc to cancel."), windowRect))
         {
-            WinForms.DialogResult result = picker.ShowDialog();
+            DialogResult result = picker.ShowDialog();
             this.Show();
             this.Activate();
-            if (result == WinForms.DialogResult.OK)
+            if (result == DialogResult.OK)
             {
                 if (!picker.Selection.IsEmpty)
                 {
@@ -979,7 +979,7 @@ public partial class MainForm : WinForms.Form
                     Rectangle clampedRegion = Rectangle.Intersect(picker.Selection, windowRect);
                     if (clampedRegion.Width < 4 || clampedRegion.Height < 4)
                     {
-                        ShowAppDialog(T("The selected area must be inside the application's window."), T("Window Region Detector"), WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning);
+                        ShowAppDialog(T("The selected area must be inside the application's window."), T("Window Region Detector"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
                     // Stored relative to the window's top-left corner, so the region follows the

@@ -556,7 +556,7 @@ public partial class MainForm : Form
         }
 
         ActivityLogViewState view = CaptureActivityLogView();
-        StringBuilderCompat b = new StringBuilderCompat();
+        StringBuilder b = new StringBuilder();
         for (int i = 0; i < activityLogEntries.Count; i++)
         {
             ActivityLogEntry entry = activityLogEntries[i];
@@ -576,7 +576,7 @@ public partial class MainForm : Form
     /// </summary>
     private string BuildCanonicalActivityLogText()
     {
-        StringBuilderCompat b = new StringBuilderCompat();
+        StringBuilder b = new StringBuilder();
         for (int i = 0; i < activityLogEntries.Count; i++)
         {
             ActivityLogEntry entry = activityLogEntries[i];
