@@ -289,20 +289,20 @@ public partial class MainForm : Form {
     if (!this.IsHandleCreated) return;
     try {
       int useDark = darkTheme ? 1 : 0;
-      // When the call with attribute 20 returns a non-zero result, the same dark flag is retried
-      // with attribute 19.
-      int darkModeResult = DwmSetWindowAttribute(this.Handle, 20, ref useDark, 4);
+      // When the call with DWMWA_USE_IMMERSIVE_DARK_MODE returns a non-zero result, the same dark
+      // flag is retried with DWMWA_USE_IMMERSIVE_DARK_MODE_BEFORE_20H1.
+      int darkModeResult = DwmSetWindowAttribute(this.Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useDark, 4);
       if (darkModeResult != 0) {
-        DwmSetWindowAttribute(this.Handle, 19, ref useDark, 4);
+        DwmSetWindowAttribute(this.Handle, DWMWA_USE_IMMERSIVE_DARK_MODE_BEFORE_20H1, ref useDark, 4);
       }
       Color captionColor = darkTheme ? Color.FromArgb(24, 27, 32) : Color.White;
       Color captionText = darkTheme ? Color.FromArgb(236, 239, 244) : Color.FromArgb(31, 35, 41);
       int colorRef = ToColorRef(captionColor);
       int textColorRef = ToColorRef(captionText);
-      // The caption colour goes with attribute 35 and the caption text colour with attribute 36,
-      // each as a 4-byte colour value.
-      DwmSetWindowAttribute(this.Handle, 35, ref colorRef, 4);
-      DwmSetWindowAttribute(this.Handle, 36, ref textColorRef, 4);
+      // The caption colour goes with DWMWA_CAPTION_COLOR and the caption text colour with
+      // DWMWA_TEXT_COLOR, each as a 4-byte colour value.
+      DwmSetWindowAttribute(this.Handle, DWMWA_CAPTION_COLOR, ref colorRef, 4);
+      DwmSetWindowAttribute(this.Handle, DWMWA_TEXT_COLOR, ref textColorRef, 4);
     } catch {
       // Title bar theming is a visual enhancement and must not affect monitoring.
     }

@@ -84,7 +84,7 @@ public partial class MainForm : Form
         titleLabel.Text = "GAME QUEUE NOTIFIER";
         titleLabel.Font = new Font("Segoe UI Semibold", 15F, FontStyle.Bold);
         titleLabel.AutoSize = true;
-        titleLabel.Location = new Point(DWMWA_USE_IMMERSIVE_DARK_MODE, 12);
+        titleLabel.Location = new Point(20, 12);
         headerPanel.Controls.Add(titleLabel);
 
         subtitleLabel = new Label();
@@ -248,7 +248,7 @@ public partial class MainForm : Form
         statusMetaLabel = new Label();
         statusMetaLabel.Font = new Font("Segoe UI", 8.5F, FontStyle.Regular);
         statusMetaLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-        statusMetaLabel.Location = new Point(616, DWMWA_TEXT_COLOR);
+        statusMetaLabel.Location = new Point(616, 36);
         statusMetaLabel.Size = new Size(319, 18);
         statusMetaLabel.TextAlign = ContentAlignment.MiddleRight;
         statusMetaLabel.AutoEllipsis = true;
@@ -1078,7 +1078,7 @@ public partial class MainForm : Form
         resetProfileButton = new Button();
         resetProfileButton.Text = T("Restore defaults");
         resetProfileButton.Location = new Point(710, 26);
-        resetProfileButton.Size = new Size(165, RepeatedDetectionLogIntervalSeconds);
+        resetProfileButton.Size = new Size(165, 30);
         resetProfileButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         resetProfileButton.Click += delegate { ResetSelectedGameProfile(); };
         profileSettingsGroup.Controls.Add(resetProfileButton);
@@ -1146,7 +1146,7 @@ public partial class MainForm : Form
         settingsBaselineHintLabel = new Label();
         settingsBaselineHintLabel.Text = T("Saved Stage 1 / Stage 2 baselines are reloaded automatically for the current profile.");
         settingsBaselineHintLabel.Location = new Point(38, 169);
-        settingsBaselineHintLabel.Size = new Size(835, DWMWA_TEXT_COLOR);
+        settingsBaselineHintLabel.Size = new Size(835, 36);
         settingsBaselineHintLabel.Tag = "muted";
         profileSettingsGroup.Controls.Add(settingsBaselineHintLabel);
 
@@ -1323,14 +1323,14 @@ public partial class MainForm : Form
         manageSavedAutomationButton = new Button();
         manageSavedAutomationButton.Text = T("Manage saved automations...");
         manageSavedAutomationButton.Location = new Point(18, 278);
-        manageSavedAutomationButton.Size = new Size(220, RepeatedDetectionLogIntervalSeconds);
+        manageSavedAutomationButton.Size = new Size(220, 30);
         manageSavedAutomationButton.Click += delegate { ShowSavedAutomationManager(); };
         automationGroup.Controls.Add(manageSavedAutomationButton);
 
         launchAutomationHintLabel = new Label();
         launchAutomationHintLabel.Text = T("Background helper: inactive");
         launchAutomationHintLabel.Location = new Point(18, 320);
-        launchAutomationHintLabel.Size = new Size(852, RepeatedDetectionLogIntervalSeconds);
+        launchAutomationHintLabel.Size = new Size(852, 30);
         launchAutomationHintLabel.Tag = "muted";
         automationGroup.Controls.Add(launchAutomationHintLabel);
 
@@ -1610,7 +1610,7 @@ public partial class MainForm : Form
         Label supportDescription = new Label();
         supportDescription.Text = T("Game Queue Notifier is free. If you like it, you can support me.");
         supportDescription.Location = new Point(77, 38);
-        supportDescription.Size = new Size(570, DWMWA_USE_IMMERSIVE_DARK_MODE);
+        supportDescription.Size = new Size(570, 20);
         supportDescription.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         supportDescription.Tag = "muted";
         supportCardPanel.Controls.Add(supportDescription);
@@ -1618,7 +1618,7 @@ public partial class MainForm : Form
         LinkLabel supportUrlLabel = new LinkLabel();
         supportUrlLabel.Text = "buymeacoffee.com/dorvario";
         supportUrlLabel.Location = new Point(77, 64);
-        supportUrlLabel.Size = new Size(340, DWMWA_USE_IMMERSIVE_DARK_MODE);
+        supportUrlLabel.Size = new Size(340, 20);
         supportUrlLabel.AutoSize = false;
         supportUrlLabel.LinkBehavior = LinkBehavior.HoverUnderline;
         // The link text and the button below both call OpenSupportPage.
@@ -1979,12 +1979,12 @@ SetLocalizedToolTip(captureHealthTestButton, "Compares two captures. Reports bla
         // combo's Left, then the tab header buttons are laid out again.
         Resize += delegate
         {
-            int right = headerPanel.ClientSize.Width - DWMWA_USE_IMMERSIVE_DARK_MODE;
+            int right = headerPanel.ClientSize.Width - 20;
             accentCombo.Left = right - accentCombo.Width;
             accentLabel.Left = accentCombo.Left;
-            themeCombo.Left = accentCombo.Left - themeCombo.Width - DWMWA_USE_IMMERSIVE_DARK_MODE;
+            themeCombo.Left = accentCombo.Left - themeCombo.Width - 20;
             themeLabel.Left = themeCombo.Left;
-            languageCombo.Left = themeCombo.Left - languageCombo.Width - DWMWA_USE_IMMERSIVE_DARK_MODE;
+            languageCombo.Left = themeCombo.Left - languageCombo.Width - 20;
             languageLabel.Left = languageCombo.Left;
             LayoutTabHeaderButtons();
         };

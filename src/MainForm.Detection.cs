@@ -83,7 +83,7 @@ public partial class MainForm : Form {
             monitoringTargetMissingSinceUtc = DateTime.UtcNow;
             return false;
         }
-        if ((DateTime.UtcNow - monitoringTargetMissingSinceUtc).TotalSeconds < 5.0) {
+        if ((DateTime.UtcNow - monitoringTargetMissingSinceUtc).TotalSeconds < MonitoringTargetExitGraceSeconds) {
             return false;
         }
 
@@ -213,7 +213,7 @@ public partial class MainForm : Form {
             lifecycleMissingTimestamp = Stopwatch.GetTimestamp();
             return;
         }
-        if (ElapsedDetectionSeconds(lifecycleMissingTimestamp) < 5.0) {
+        if (ElapsedDetectionSeconds(lifecycleMissingTimestamp) < LifecycleTargetExitGraceSeconds) {
             return;
         }
         CloseNotifierForTrackedGameExit();
@@ -681,7 +681,7 @@ public partial class MainForm : Form {
         double threshold = stage2Result ? (double)stage2ThresholdNumeric.Value : (double)thresholdNumeric.Value;
         bool debounceElapsed = !postStartMode && (waitingForSecondStage
             ? ElapsedDetectionSeconds(firstStageTimestamp, sample.CapturedTimestamp) >= (int)stage2MinNumeric.Value
-            : ElapsedDetectionSeconds(lastAcceptedTimestamp, sample.CapturedTimestamp) >= 10.0);
+            : ElapsedDetectionSeconds(lastAcceptedTimestamp, sample.CapturedTimestamp) >= DuplicateCooldownSeconds);
 
         VisualObservation observation = screenDetector.Observe(currentDifference, threshold, debounceElapsed);
         if (observation == VisualObservation.Signal) {
@@ -729,14 +729,14 @@ public partial class MainForm : Form {
         // Work out the debounce window up front. A shared Taskbar Flash detector
         // may use a Stage 2 minimum below 10 seconds; visual signals and
         // independently configured detectors use the normal 10-second debounce.
-        double debounceWindow = 10.0;
+        double debounceWindow = DuplicateCooldownSeconds;
         if (waitingForSecondStage) {
             if (isTaskbarFlash && !independentFlash
                 && string.Equals(SelectedDetectorMode(), "Taskbar Flash", StringComparison.OrdinalIgnoreCase)
                 && string.Equals(EffectiveStage2DetectionMode(), "Taskbar Flash", StringComparison.OrdinalIgnoreCase)) {
                 // Example: a Stage 2 minimum of 4 gives a 4 s debounce, so a Stage 2 flash at 5 s
                 // is not swallowed. A minimum of 15 keeps the 10 s debounce.
-                debounceWindow = Math.Min(10.0, (double)stage2MinNumeric.Value);
+                debounceWindow = Math.Min(DuplicateCooldownSeconds, (double)stage2MinNumeric.Value);
             }
         }
         // Debounced flashes are still stopped if the checkbox for the current stage asks for it,

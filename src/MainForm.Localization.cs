@@ -243,7 +243,7 @@ public partial class MainForm : Form {
         while (size > 7.2f) {
             using (Font trial = new Font(button.Font.FontFamily, size, style)) {
                 Size measured = TextRenderer.MeasureText(button.Text, trial);
-                if (measured.Width <= Math.Max(DWMWA_USE_IMMERSIVE_DARK_MODE, button.ClientSize.Width - 12)) {
+                if (measured.Width <= Math.Max(20, button.ClientSize.Width - 12)) {
                     button.Font = new Font(button.Font.FontFamily, size, style);
                     button.AutoEllipsis = false;
                     return;
@@ -667,7 +667,7 @@ public partial class MainForm : Form {
                 // minus the elapsed seconds, at least 1: 3.2 seconds gives 7, and 9.5 seconds or
                 // anything past 10 gives 1.
                 if (string.Equals(monitoringPhaseKey, "Stage 1 in {0} s")) {
-                    int remaining = Math.Max(1, (int)Math.Ceiling(10.0 - ElapsedDetectionSeconds(lastAcceptedTimestamp)));
+                    int remaining = Math.Max(1, (int)Math.Ceiling(DuplicateCooldownSeconds - ElapsedDetectionSeconds(lastAcceptedTimestamp)));
                     phase = string.Format(phase, remaining);
                 }
                 statusMetaLabel.Text = CurrentDetectorStatusName() + " | " + phase;

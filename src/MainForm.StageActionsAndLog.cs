@@ -281,7 +281,7 @@ public partial class MainForm : Form
         }
 
         suppressedCaptureFailureCount++;
-        if ((now - lastCaptureFailureLogUtc).TotalSeconds >= 30d)
+        if ((now - lastCaptureFailureLogUtc).TotalSeconds >= RepeatedDetectionLogIntervalSeconds)
         {
             Log("Repeated window capture failures: " + suppressedCaptureFailureCount + ".");
             suppressedCaptureFailureCount = 0;
@@ -326,7 +326,7 @@ public partial class MainForm : Form
         }
 
         suppressedEarlyStage2Count++;
-        if ((now - lastEarlyStage2LogUtc).TotalSeconds >= 30d)
+        if ((now - lastEarlyStage2LogUtc).TotalSeconds >= RepeatedDetectionLogIntervalSeconds)
         {
             Log("Early Stage 2 signals ignored: " + suppressedEarlyStage2Count + " more.");
             suppressedEarlyStage2Count = 0;

@@ -387,7 +387,7 @@ public partial class MainForm : Form
         // it is still 0, rearming is false.
         bool rearming = monitoring && !waitingForSecondStage && !postStartMode &&
             string.Equals(SelectedDetectorMode(), "Taskbar Flash", StringComparison.OrdinalIgnoreCase) &&
-            ElapsedDetectionSeconds(lastAcceptedTimestamp) < 10.0;
+            ElapsedDetectionSeconds(lastAcceptedTimestamp) < DuplicateCooldownSeconds;
         string desiredPhase = rearming ? "Stage 1 in {0} s" : "Stage 1";
         // The status is rebuilt only when the phase key changes. While the countdown phase stays
         // the same, just the label is refreshed so its seconds value can tick down.

@@ -119,7 +119,7 @@ public partial class MainForm : Form {
         }
         if (automationGroup != null && launchAutomationHintLabel != null)
             launchAutomationHintLabel.SetBounds(18, 320,
-                Math.Max(260, automationGroup.ClientSize.Width - 36), RepeatedDetectionLogIntervalSeconds);
+                Math.Max(260, automationGroup.ClientSize.Width - 36), 30);
         if (healthGroup != null) {
             if (captureHealthStatusLabel != null) captureHealthStatusLabel.Width =
                     Math.Max(220, healthGroup.ClientSize.Width - captureHealthStatusLabel.Left - 18);
