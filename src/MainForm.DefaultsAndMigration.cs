@@ -17,10 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using WinMessageBox = System.Windows.Forms.MessageBox;
-using WinMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinMessageBoxDefaultButton = System.Windows.Forms.MessageBoxDefaultButton;
 
 public partial class MainForm : Form
 {
@@ -377,7 +373,7 @@ public partial class MainForm : Form
                 + Environment.NewLine + Environment.NewLine + item.ExecutablePath
                 + Environment.NewLine + Environment.NewLine + T("The original settings and images will be kept.");
             // The default button is No, so pressing Enter does not accept the migration.
-            if (ShowAppDialog(prompt, "Game Queue Notifier", WinMessageBoxButtons.YesNo, WinMessageBoxIcon.Question, WinMessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            if (ShowAppDialog(prompt, "Game Queue Notifier", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
                 declinedLegacyIdentityKeys.Add(declineKey);
                 return;
@@ -518,7 +514,7 @@ public partial class MainForm : Form
                 String.Format(T("Use the older saved settings for {0} with this application?"), item.ProcessName)
                 + Environment.NewLine + Environment.NewLine + item.ExecutablePath
                 + Environment.NewLine + Environment.NewLine + T("The original settings and images will be kept.");
-            if (ShowAppDialog(prompt, "Game Queue Notifier", WinMessageBoxButtons.YesNo, WinMessageBoxIcon.Question, WinMessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            if (ShowAppDialog(prompt, "Game Queue Notifier", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
                 declinedLegacyIdentityKeys.Add(promptKey); return;
             }
@@ -583,7 +579,7 @@ public partial class MainForm : Form
     /// </summary>
     private void ShowIdentityMigrationStorageFailure()
     {
-        ShowAppDialog(T("Game Queue Notifier cannot safely read or save configuration data in its current folder. Existing damaged configuration files will not be overwritten. Move the application to a writable folder or restore the affected file from its .bak backup, then restart the app."), T("Configuration storage warning"), WinMessageBoxButtons.OK, WinMessageBoxIcon.Warning);
+        ShowAppDialog(T("Game Queue Notifier cannot safely read or save configuration data in its current folder. Existing damaged configuration files will not be overwritten. Move the application to a writable folder or restore the affected file from its .bak backup, then restart the app."), T("Configuration storage warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     // Do not make the new selected-path profile reuse a baseline whose legacy

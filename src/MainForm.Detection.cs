@@ -22,10 +22,6 @@ using System.Timers;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
-using Timers = System.Timers;
-
 public partial class MainForm : Form {
     /// <summary>
     /// Returns true only when it actually stopped monitoring. The selected game must be seen
