@@ -24,26 +24,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
-using WinFormsTimer = System.Windows.Forms.Timer;
-using IOPath = System.IO.Path;
-using Form = System.Windows.Forms.Form;
-using Button = System.Windows.Forms.Button;
-using ComboBox = System.Windows.Forms.ComboBox;
-using TextBox = System.Windows.Forms.TextBox;
-using Label = System.Windows.Forms.Label;
-using ListBox = System.Windows.Forms.ListBox;
-using CheckBox = System.Windows.Forms.CheckBox;
-using NumericUpDown = System.Windows.Forms.NumericUpDown;
-using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using Cursor = System.Windows.Forms.Cursor;
-using Point = System.Drawing.Point;
-using Size = System.Drawing.Size;
-using Rectangle = System.Drawing.Rectangle;
-using FontStyle = System.Drawing.FontStyle;
-using ContentAlignment = System.Drawing.ContentAlignment;
 
 public partial class MainForm : Form {
     /// <summary>
@@ -131,7 +111,7 @@ public partial class MainForm : Form {
     private bool TryLoadLanguageDictionary(string code, out Dictionary<string,string> data) {
         data = null;
         try {
-            string path = IOPath.Combine(appDirectory, "assets", "languages", code + ".json");
+            string path = Path.Combine(appDirectory, "assets", "languages", code + ".json");
             if (!File.Exists(path)) return false;
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             data = serializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(path));
