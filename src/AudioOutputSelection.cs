@@ -28,8 +28,8 @@ public static class AudioOutputSelection
             return DefaultDevice();
         }
 
-        AudioOutputDevice legacyMatch = null;
-        int legacyMatches = 0;
+        AudioOutputDevice matchedDevice = null;
+        int matchCount = 0;
         if (devices != null)
         {
             foreach (AudioOutputDevice device in devices)
@@ -42,8 +42,8 @@ public static class AudioOutputSelection
                     : string.Equals(device.Name, legacyName, StringComparison.OrdinalIgnoreCase);
                 if (matches)
                 {
-                    legacyMatch = device;
-                    legacyMatches++;
+                    matchedDevice = device;
+                    matchCount++;
                 }
             }
         }
@@ -51,7 +51,7 @@ public static class AudioOutputSelection
         int resolvedDeviceId;
         // Two devices sharing a legacy name count 2 and fall through, and a name match whose
         // endpoint id also appears on another available device fails the second check.
-        if (legacyMatches == 1 && TryResolveDeviceId(devices, legacyMatch.EndpointId, out resolvedDeviceId)) return legacyMatch;
+        if (matchCount == 1 && TryResolveDeviceId(devices, matchedDevice.EndpointId, out resolvedDeviceId)) return matchedDevice;
 
         // Keeps the saved endpoint id and name, flagged unavailable.
         return new AudioOutputDevice { DeviceId = -2, EndpointId = endpointId, Name = string.IsNullOrWhiteSpace(legacyName) ? "Audio output" : legacyName, IsAvailable = false };

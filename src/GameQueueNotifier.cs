@@ -86,8 +86,8 @@ public static class GameQueueNotifier
         string appDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         GameLaunchCommand launchCommand;
-        bool boot;
-        if (!StartupCommandLine.TryParse(args, out launchCommand, out boot))
+        bool runWatcher;
+        if (!StartupCommandLine.TryParse(args, out launchCommand, out runWatcher))
         {
             MessageBox.Show(
                 StartupText(
@@ -101,7 +101,7 @@ public static class GameQueueNotifier
 
         // The Windows sign-in entry only ensures its watcher and does not contend
         // for the main instance lease.
-        if (boot)
+        if (runWatcher)
         {
             WatcherManager.StartAtSignIn(appDirectory);
             return;

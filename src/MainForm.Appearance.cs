@@ -627,7 +627,7 @@ public partial class MainForm : Form {
   private void UpdateTabHeaderButtons() {
     if (tabHeaderButtons == null) return;
     Color inactive = darkTheme ? Color.FromArgb(36, 40, 47) : Color.FromArgb(226, 231, 238);
-    Color inactiveBorder = darkTheme ? Color.FromArgb(220, 224, 230) : Color.FromArgb(48, 53, 61);
+    Color inactiveText = darkTheme ? Color.FromArgb(220, 224, 230) : Color.FromArgb(48, 53, 61);
     for (int i = 0; i < tabHeaderButtons.Count; i++) {
       Button button = tabHeaderButtons[i];
       bool selected = i == selectedTabIndex;
@@ -645,7 +645,7 @@ public partial class MainForm : Form {
       FitLocalizedButtonText(button);
       button.BackColor = selected ? currentAccent : inactive;
       Color disabledInactiveText = darkTheme ? Color.FromArgb(145, 152, 164) : Color.FromArgb(115, 122, 132);
-      button.ForeColor = selected ? ReadableTextOn(currentAccent) : (disabled ? disabledInactiveText : inactiveBorder);
+      button.ForeColor = selected ? ReadableTextOn(currentAccent) : (disabled ? disabledInactiveText : inactiveText);
       button.FlatAppearance.BorderSize = 1;
       // The border stays white in both themes, matching the border set when the buttons are
       // created.

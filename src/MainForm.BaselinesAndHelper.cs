@@ -648,7 +648,7 @@ public partial class MainForm : Form {
             bool ok = true;
             bool runtimeHealthy = false;
             bool superseded = false;
-            bool restartMigratedWatcher = false;
+            bool identityUpgradeReady = false;
             try {
                 lock (watcherSyncOperationGate) {
                     desired = AnySavedProfileNeedsWatcher();
@@ -664,9 +664,9 @@ public partial class MainForm : Form {
                             restartOk = WatcherManager.Disable(appDirectory);
                             if (!restartOk) lock (watcherSyncGate) watcherRestartRequiredAfterMigration = true;
                         }
-                        // restartMigratedWatcher is true both when no restart was pending and when
+                        // identityUpgradeReady is true both when no restart was pending and when
                         // the Disable succeeded.
-                        restartMigratedWatcher = restartOk;
+                        identityUpgradeReady = restartOk;
                         superseded = !IsWatcherSyncGenerationCurrent(generation);
                         if (!superseded && !restartOk) ok = false;
                         else if (!superseded && desired) {
@@ -692,7 +692,7 @@ public partial class MainForm : Form {
             // The generation is checked again after the work, since a new request may have arrived
             // while it ran. All results then go to CompleteWatcherSyncWorker.
             superseded = superseded || !IsWatcherSyncGenerationCurrent(generation);
-            CompleteWatcherSyncWorker(generation, showError, desired, ok, runtimeHealthy, superseded, restartMigratedWatcher);
+            CompleteWatcherSyncWorker(generation, showError, desired, ok, runtimeHealthy, superseded, identityUpgradeReady);
         }) { IsBackground = true, Name = "Game Queue Notifier helper sync" }.Start();
     }
 }

@@ -262,12 +262,12 @@ public partial class MainForm : Form
         // minimum applies and the labels run past the right edge rather than collapsing.
         Action layoutStatusArea = delegate
         {
-            int statusRight = 616;
+            int statusLeft = 616;
             int rightMargin = 18;
-            int width = Math.Max(80, actionPanel.ClientSize.Width - statusRight - rightMargin);
-            statusLabel.Left = statusRight;
+            int width = Math.Max(80, actionPanel.ClientSize.Width - statusLeft - rightMargin);
+            statusLabel.Left = statusLeft;
             statusLabel.Width = width;
-            statusMetaLabel.Left = statusRight;
+            statusMetaLabel.Left = statusLeft;
             statusMetaLabel.Width = width;
         };
         actionPanel.Resize += delegate { layoutStatusArea(); };

@@ -353,8 +353,8 @@ public partial class MainForm : Form
         if (ClaimedLegacyExecutablePath(item.ProcessName) != null) return;
         // Declines are recorded per name-plus-path key. Refusing for one executable still allows
         // the offer for another executable with the same name.
-        string declineKey = ProgramIdentity.SettingsKey(item.ProcessName, item.ExecutablePath);
-        if (declinedLegacyIdentityKeys.Contains(declineKey)) return;
+        string identityKey = ProgramIdentity.SettingsKey(item.ProcessName, item.ExecutablePath);
+        if (declinedLegacyIdentityKeys.Contains(identityKey)) return;
 
         AppProfile legacyProfile = profileStore.Load(item.ProcessName);
         List<string> legacyManualPresets = manualPresetStore.GetNames(item.ProcessName);
@@ -375,7 +375,7 @@ public partial class MainForm : Form
             // The default button is No, so pressing Enter does not accept the migration.
             if (ShowAppDialog(prompt, "Game Queue Notifier", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
-                declinedLegacyIdentityKeys.Add(declineKey);
+                declinedLegacyIdentityKeys.Add(identityKey);
                 return;
             }
             // Settings are reloaded and checked before anything is written, so the migration
@@ -423,7 +423,7 @@ public partial class MainForm : Form
                     {
                         if (String.Equals(pair.Key, item.ProcessName, StringComparison.OrdinalIgnoreCase) &&
                             !String.IsNullOrWhiteSpace(pair.Value))
-                            globalSettings.ActiveManualPresets[declineKey] = pair.Value;
+                            globalSettings.ActiveManualPresets[identityKey] = pair.Value;
                     }
                 }
                 committed = appearanceStore.Save(globalSettings);
@@ -589,38 +589,38 @@ public partial class MainForm : Form
         // The current profile path must be the same program as the path claimed during migration.
         // If nothing has been claimed, that path is null and the baseline is refused.
         if (!ProgramIdentity.Same(processName, CurrentProfileExecutablePath(), processName, ClaimedLegacyExecutablePath(processName))) return false;
-        var knownPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        bool thisNameWasSavedElsewhere = false;
+        var knownProcessNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        bool nameOnlyRecordExists = false;
         // Process names are gathered from every saved profile and preset. It also notes whether
         // any of them matches this name under MatchesStored with an empty path, meaning a
         // name-only record exists.
         foreach (AppProfile profile in profileStore.LoadAll().Profiles)
         {
             if (profile == null) continue;
-            knownPaths.Add(profile.ProcessName);
+            knownProcessNames.Add(profile.ProcessName);
             if (ProgramIdentity.MatchesStored(profile.ProcessName, profile.ExecutablePath, processName, ""))
-                thisNameWasSavedElsewhere = true;
+                nameOnlyRecordExists = true;
         }
         foreach (NamedAppPreset preset in manualPresetStore.LoadAll().Presets)
         {
             if (preset == null || preset.Profile == null) continue;
-            knownPaths.Add(preset.ProcessName);
+            knownProcessNames.Add(preset.ProcessName);
             if (ProgramIdentity.MatchesStored(preset.ProcessName, preset.ExecutablePath, processName, ""))
-                thisNameWasSavedElsewhere = true;
+                nameOnlyRecordExists = true;
         }
         // Health is checked after both LoadAll calls. Unreadable stores, or no name-only record,
         // both refuse the baseline.
-        if (!profileStore.StorageHealthy || !manualPresetStore.StorageHealthy || !thisNameWasSavedElsewhere) return false;
+        if (!profileStore.StorageHealthy || !manualPresetStore.StorageHealthy || !nameOnlyRecordExists) return false;
         if (processCombo != null)
             foreach (object item in processCombo.Items)
             {
                 ProcessItem process = item as ProcessItem;
-                if (process != null) knownPaths.Add(process.ProcessName);
+                if (process != null) knownProcessNames.Add(process.ProcessName);
             }
         // Names from storage and from the live process list are compared after SafeName. If a
         // different name gives the same SafeName text as this one, the two would share baseline
         // files, so migration is refused.
-        foreach (string stored in knownPaths)
+        foreach (string stored in knownProcessNames)
         {
             if (!String.Equals(stored, processName, StringComparison.OrdinalIgnoreCase) &&
                 String.Equals(SafeName(stored), SafeName(processName), StringComparison.OrdinalIgnoreCase))

@@ -790,14 +790,14 @@ public partial class MainForm : Form {
                 // With a shared baseline and a visual Stage 1, the image must first return to the
                 // baseline before a Stage 2 change is accepted, so the Stage 1 change is not
                 // counted twice.
-                bool sharedBaselineMayRunNow = Stage1UsesVisual() && !stage2SeparateVisualCheck.Checked;
-                ResetVisualDetector(sharedBaselineMayRunNow);
+                bool waitForSharedBaseline = Stage1UsesVisual() && !stage2SeparateVisualCheck.Checked;
+                ResetVisualDetector(waitForSharedBaseline);
                 screenTimer.Interval = stage2SeparateVisualCheck.Checked ? (int)stage2IntervalNumeric.Value : (int)intervalNumeric.Value;
                 screenTimer.Start();
                 if (UseDifferentStage2Application() && !stage2TargetWasRunning)
                     UpdateMonitoringStatus("waiting for Stage 2 application");
-                else UpdateMonitoringStatus(sharedBaselineMayRunNow ? "Stage 2: waiting for baseline" : "Stage 2");
-                if (sharedBaselineMayRunNow) Log("Stage 2 uses the shared baseline. Waiting for the image to return before accepting another change.");
+                else UpdateMonitoringStatus(waitForSharedBaseline ? "Stage 2: waiting for baseline" : "Stage 2");
+                if (waitForSharedBaseline) Log("Stage 2 uses the shared baseline. Waiting for the image to return before accepting another change.");
                 Log("Stage 2 visual detector activated. Checking every " + screenTimer.Interval + " ms.");
             } else {
                 screenTimer.Stop();

@@ -517,16 +517,16 @@ public partial class MainForm : Form
                 // Do not import legacy by-name visuals when automatic defaults
                 // are restored for this exact path.
                 if (!DisableLegacyBaselineImport(item.ProcessName, "auto", stageNumber)) continue;
-                string legacyPath = GetBaselinePathForKey(item.ProcessName, "auto", stageNumber);
-                if (legacyPath != null)
+                string autoBaselinePath = GetBaselinePathForKey(item.ProcessName, "auto", stageNumber);
+                if (autoBaselinePath != null)
                 {
                     try
                     {
-                        string legacyFolder = Path.GetDirectoryName(legacyPath);
-                        if (!Directory.Exists(legacyFolder)) continue;
+                        string baselineFolder = Path.GetDirectoryName(autoBaselinePath);
+                        if (!Directory.Exists(baselineFolder)) continue;
                         // The pattern is the baseline's base name plus "*.png", so a path ending
                         // abc.png removes abc.png and any PNG whose name starts with abc.
-                        foreach (string file in Directory.GetFiles(legacyFolder, Path.GetFileNameWithoutExtension(legacyPath) + "*.png"))
+                        foreach (string file in Directory.GetFiles(baselineFolder, Path.GetFileNameWithoutExtension(autoBaselinePath) + "*.png"))
                             File.Delete(file);
                     }
                     catch (Exception ex) { Log("Could not remove automatic baseline: " + ex.Message); }

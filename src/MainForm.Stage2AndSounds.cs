@@ -83,8 +83,8 @@ public partial class MainForm : Form
         stage2StopFlashCheck.Enabled = enabled; stage2UnmuteCheck.Enabled = enabled; stage2DifferentApplicationCheck.Enabled = enabled && !monitoring;
         // The Stage 2 application picker only applies when Stage 2 is on and the
         // different-application option is checked.
-        bool use = enabled && stage2DifferentApplicationCheck.Checked;
-        stage2ApplicationLabel.Enabled = use; stage2ApplicationCombo.Enabled = use && !monitoring; if (stage2ApplicationHintLabel != null) { stage2ApplicationHintLabel.Enabled = use; }
+        bool useStage2Application = enabled && stage2DifferentApplicationCheck.Checked;
+        stage2ApplicationLabel.Enabled = useStage2Application; stage2ApplicationCombo.Enabled = useStage2Application && !monitoring; if (stage2ApplicationHintLabel != null) { stage2ApplicationHintLabel.Enabled = useStage2Application; }
         if (stage2DetectionLabel != null) { stage2DetectionLabel.Enabled = enabled; }
         if (stage2DetectionCombo != null) { stage2DetectionCombo.Enabled = enabled && !monitoring; }
         if (testStage2Button != null) { testStage2Button.Enabled = hasTarget && stage2EnabledCheck.Checked; }
@@ -258,13 +258,13 @@ public partial class MainForm : Form
             string selectedDefault = DefaultSoundPath(stage);
             string[] sharedFiles = new string[] { "gentle_chime.wav", "bright_chime.wav", "double_ping.wav", "soft_pulse.wav", "short_beep.wav" };
             string[] labels = new string[] { "Gentle Chime", "Bright Chime", "Double Ping", "Soft Pulse", "Short Beep" };
-            // Puts this stage's default first in the list. For stage 2, selectedIndex is 1: i=0
+            // Puts this stage's default first in the list. For stage 2, defaultIndex is 1: i=0
             // maps to 1 (Bright Chime), i=1 maps to 0 (Gentle Chime), and i=2..4 stay as they are.
             // For stage 1 nothing moves.
-            int selectedIndex = stage == 2 ? 1 : 0;
+            int defaultIndex = stage == 2 ? 1 : 0;
             for (int i = 0; i < sharedFiles.Length; i++)
             {
-                int adjusted = i == 0 ? selectedIndex : (i <= selectedIndex ? i - 1 : i);
+                int adjusted = i == 0 ? defaultIndex : (i <= defaultIndex ? i - 1 : i);
                 SoundChoice choice = new SoundChoice();
                 choice.DisplayName = T("Default") + " - " + labels[adjusted];
                 choice.StoredPath = Path.Combine("assets", "sounds", sharedFiles[adjusted]);

@@ -277,8 +277,8 @@ public partial class MainForm : Form {
                     // of queried again. A zero start time never matches, so a reused PID cannot
                     // inherit another program's path.
                     ProcessItem existing = null;
-                    foreach (object obj in processCombo.Items) {
-                        ProcessItem old = obj as ProcessItem;
+                    foreach (object entry in processCombo.Items) {
+                        ProcessItem old = entry as ProcessItem;
                         if (old != null && old.ProcessId == item.ProcessId && item.StartUtcTicks != 0
                             && old.StartUtcTicks == item.StartUtcTicks
                             && string.Equals(old.ProcessName, processName, StringComparison.OrdinalIgnoreCase))

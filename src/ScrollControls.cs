@@ -413,8 +413,8 @@ public sealed class GqnVScrollBar : Control {
     /// </summary>
     protected override void OnMouseWheel(MouseEventArgs e) {
         base.OnMouseWheel(e);
-        int pageDistance = UsePageWheelDistance ? WheelAccumulator.PageDistance(largeChange) : smallChange;
-        int delta = wheelAccumulator.Step(e.Delta, pageDistance);
+        int distancePerNotch = UsePageWheelDistance ? WheelAccumulator.PageDistance(largeChange) : smallChange;
+        int delta = wheelAccumulator.Step(e.Delta, distancePerNotch);
         if (delta != 0) SetValue(currentValue + delta, true);
     }
 
@@ -621,8 +621,8 @@ public sealed class GqnTextScrollBinding {
         wheelDeltaRemainder += e.Delta;
         int steps = wheelDeltaRemainder / 120;
         if (steps == 0) {
-            HandledMouseEventArgs sub = e as HandledMouseEventArgs;
-            if (sub != null) sub.Handled = true;
+            HandledMouseEventArgs handledArgs = e as HandledMouseEventArgs;
+            if (handledArgs != null) handledArgs.Handled = true;
             return;
         }
         wheelDeltaRemainder -= steps * 120;

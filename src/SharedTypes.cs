@@ -226,17 +226,17 @@ public static class StartupCommandLine
         // Size limits apply before any parsing: at most 64 arguments, each at most 2048 characters
         // with no NUL, CR or LF, and at most 16384 characters in total.
         if (args.Length > 64) return false;
-        int bytes = 0;
+        int totalLength = 0;
         foreach (string arg in args) {
             if (arg == null || arg.Length > 2048 || arg.IndexOf('\0') >= 0 ||
                 arg.IndexOf('\r') >= 0 || arg.IndexOf('\n') >= 0) return false;
-            bytes += arg.Length;
-            if (bytes > 16384) return false;
+            totalLength += arg.Length;
+            if (totalLength > 16384) return false;
         }
 
         GameLaunchCommand result = new GameLaunchCommand();
         HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
-        bool hasManaged = false, autoMonitor = false;
+        bool hasManaged = false, gameValueIsOption = false;
         for (int i = 0; i < args.Length; i++) {
             string key = OptionKey(args[i]);
             // An unknown token in an option position, or the watcher switch mixed with other
@@ -252,7 +252,7 @@ public static class StartupCommandLine
                 // is what gets stored.
                 if (string.IsNullOrWhiteSpace(value) || value.Length > 260) return false;
                 result.ProcessName = value.Trim();
-                autoMonitor = OptionKey(value) != null;
+                gameValueIsOption = OptionKey(value) != null;
             } else if (key == "path") {
                 // A path starting with "-" is refused so that an option cannot stand in for the
                 // path value.
@@ -289,7 +289,7 @@ public static class StartupCommandLine
         if (hasManaged && (!seen.Contains("pid") || !seen.Contains("ticks") || !seen.Contains("path"))) return false;
         // A game value that itself spells a recognized option is accepted only when the managed
         // trio is also present.
-        if (autoMonitor && !hasManaged) return false;
+        if (gameValueIsOption && !hasManaged) return false;
         command = result;
         return true;
     }
