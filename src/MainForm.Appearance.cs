@@ -153,7 +153,7 @@ public partial class MainForm : Form {
       saveBaselinesCheck.Checked = globalSettings.SaveBaselines;
       // Volume is clamped to 0–100 before it reaches the numeric control; a stored 150 becomes 100
       // and a stored -5 becomes 0.
-      alertVolumeNumeric.Value = (decimal)Math.Max(0, Math.Min(100, globalSettings.AlertVolume));
+      alertVolumeNumeric.Value = Math.Max(0, Math.Min(100, globalSettings.AlertVolume));
       windowsNotificationCheck.Checked = globalSettings.WindowsNotifications;
       notifyOnlyFinalStageCheck.Checked = globalSettings.NotifyOnlyFinalStage;
       captureHealthCheck.Checked = globalSettings.CaptureHealthEnabled;

@@ -1751,10 +1751,8 @@ public partial class MainForm : Form
             // Exits if a relayout is already running, because its own SetBounds and PerformLayout
             // calls raise the same Resize, SizeChanged and Layout events that trigger it.
             if (infoSummaryRelayoutBusy) return;
-            Size qPre = quickStartCard.ClientSize;
-            Size dPre = detectionCard.ClientSize;
-            int quickClientWidth = qPre.Width;
-            int detectionClientWidth = dPre.Width;
+            int quickClientWidth = quickStartCard.ClientSize.Width;
+            int detectionClientWidth = detectionCard.ClientSize.Width;
             // Skip until a resize gives both cards a real width.
             if (quickClientWidth < 280 || detectionClientWidth < 280) return;
             infoSummaryRelayoutBusy = true;

@@ -313,15 +313,13 @@ public partial class MainForm : Form {
             List<UiChoice> themes = new List<UiChoice>();
             themes.Add(new UiChoice("Dark", T("Dark")));
             themes.Add(new UiChoice("Light", T("Light")));
-            ComboBox theme = themeCombo;
-            NativeChoiceFilter themeFilter = NativeChoiceFilter.Attach(theme);
+            NativeChoiceFilter themeFilter = NativeChoiceFilter.Attach(themeCombo);
             themeFilter.SetChoices(themes, selectedTheme);
 
             List<UiChoice> accents = new List<UiChoice>();
             string[] accentKeys = new string[] { "Blue", "Cyan", "Purple", "Green", "Orange", "Pink", "Red" };
             foreach (string key in accentKeys) accents.Add(new UiChoice(key, T(key)));
-            ComboBox accent = accentCombo;
-            NativeChoiceFilter accentFilter = NativeChoiceFilter.Attach(accent);
+            NativeChoiceFilter accentFilter = NativeChoiceFilter.Attach(accentCombo);
             accentFilter.SetChoices(accents, selectedAccent);
         } finally { suppressAppearanceEvents = previous; }
     }

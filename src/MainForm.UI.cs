@@ -366,7 +366,7 @@ public partial class MainForm : Form
     {
         if (startTimestamp == 0) return double.PositiveInfinity;
         long elapsedTicks = endTimestamp - startTimestamp;
-        return (double)elapsedTicks / (double)Stopwatch.Frequency;
+        return (double)elapsedTicks / Stopwatch.Frequency;
     }
     /// <summary>
     /// Measures from startTimestamp to the current Stopwatch timestamp.

@@ -243,8 +243,7 @@ public partial class MainForm : Form {
         List<ProcessItem> items = new List<ProcessItem>();
         try {
             using (Process currentProcess = Process.GetCurrentProcess()) { int currentProcessId = currentProcess.Id;
-            Process[] processes = Process.GetProcesses();
-            foreach (Process process in processes) {
+            foreach (Process process in Process.GetProcesses()) {
                 try {
                     if (process.Id == currentProcessId) continue;
                     // Only processes with a main window are listed; the notifier's own process and

@@ -21,15 +21,13 @@ public partial class MainForm : Form {
             // gives 682.
             int contentWidth = Math.Max(300, stage2Group.ClientSize.Width - 18);
             if (stage2ApplicationLabel != null && stage2ApplicationCombo != null && stage2ApplicationHintLabel != null) {
-                int labelWidth = LocalizedControlWidth(stage2ApplicationLabel, 180, 215, 4);
-                stage2ApplicationLabel.Width = labelWidth;
+                stage2ApplicationLabel.Width = LocalizedControlWidth(stage2ApplicationLabel, 180, 215, 4);
                 stage2ApplicationCombo.Left = stage2ApplicationLabel.Right + 7;
                 int hintWidth = 240;
                 // The combo takes what remains after the 240 hint and a 24 margin, but at least
                 // 245; e.g. contentWidth 682 with the combo at Left 200 gives 682 - 200 - 264 =
                 // 218, so 245 is used, the hint then starts at 459 and gets max(220, 223) = 223.
-                int comboWidth = Math.Max(245, contentWidth - stage2ApplicationCombo.Left - hintWidth - 24);
-                stage2ApplicationCombo.Width = comboWidth;
+                stage2ApplicationCombo.Width = Math.Max(245, contentWidth - stage2ApplicationCombo.Left - hintWidth - 24);
                 stage2ApplicationHintLabel.Left = stage2ApplicationCombo.Right + 14;
                 stage2ApplicationHintLabel.Width = Math.Max(220, contentWidth - stage2ApplicationHintLabel.Left);
                 stage2ApplicationHintLabel.Height = 54;
@@ -47,8 +45,7 @@ public partial class MainForm : Form {
                 stage2TimingLabel.Width = LocalizedControlWidth(stage2TimingLabel, 145, 235, 4);
                 stage2MinNumeric.Left = stage2TimingLabel.Right + 7;
                 stage2TimingAndLabel.Left = stage2MinNumeric.Right + 10;
-                int andWidth = LocalizedControlWidth(stage2TimingAndLabel, 24, 70, 2);
-                stage2TimingAndLabel.Width = andWidth;
+                stage2TimingAndLabel.Width = LocalizedControlWidth(stage2TimingAndLabel, 24, 70, 2);
                 stage2MaxNumeric.Left = stage2TimingAndLabel.Right + 10;
                 stage2SecondsLabel.Left = stage2MaxNumeric.Right + 10;
                 // The seconds label takes the rest of the row, but at least 120.
