@@ -970,15 +970,15 @@ public partial class MainForm : Form
         // px as the minimum.
         Action layoutStage2Viewport = delegate
         {
-            int VW = Math.Max(300, stage2Viewport.ClientSize.Width);
-            int VH = Math.Max(1, stage2Viewport.ClientSize.Height);
-            bool needs = 649 > VH;
+            int viewportWidth = Math.Max(300, stage2Viewport.ClientSize.Width);
+            int viewportHeight = Math.Max(1, stage2Viewport.ClientSize.Height);
+            bool needs = 649 > viewportHeight;
             stage2VScroll.Visible = needs;
-            int W = Math.Max(300, VW - (needs ? stage2VScroll.Width : 0));
+            int canvasWidth = Math.Max(300, viewportWidth - (needs ? stage2VScroll.Width : 0));
             stage2VScroll.Minimum = 0;
             stage2VScroll.SmallChange = 48;
-            stage2VScroll.LargeChange = Math.Max(1, Math.Min(649, VH));
-            stage2VScroll.Maximum = Math.Max(0, 648);
+            stage2VScroll.LargeChange = Math.Max(1, Math.Min(649, viewportHeight));
+            stage2VScroll.Maximum = 648;
             // A WinForms scroll bar can report values up to Maximum - LargeChange + 1, and this is
             // the largest Value that still keeps the canvas bottom inside the viewport.
             int maxVal = Math.Max(0, stage2VScroll.Maximum - stage2VScroll.LargeChange + 1);
@@ -988,7 +988,7 @@ public partial class MainForm : Form
             else if (stage2VScroll.Value > maxVal) stage2VScroll.Value = maxVal;
             // The canvas is at least as tall as the viewport, so its background covers the page
             // when no scrolling is needed.
-            stage2Canvas.SetBounds(0, -stage2VScroll.Value, W, Math.Max(649, VH));
+            stage2Canvas.SetBounds(0, -stage2VScroll.Value, canvasWidth, Math.Max(649, viewportHeight));
             LayoutStage2Content(stage2Canvas, stage2SoundRow);
             // Keeps the bar above the canvas in z-order, since both are children of the viewport
             // and overlap at the right edge.
@@ -1013,10 +1013,10 @@ public partial class MainForm : Form
             // With no scroll bar there is nothing to scroll, so wheel input is ignored.
             if (!stage2VScroll.Visible) return;
             int maxVal = Math.Max(0, stage2VScroll.Maximum - stage2VScroll.LargeChange + 1);
-            int nv = stage2VScroll.Value + stage2Wheel.Step(e.Delta, WheelAccumulator.PageDistance(stage2VScroll.LargeChange));
-            nv = Math.Max(0, Math.Min(maxVal, nv));
-            stage2VScroll.Value = nv;
-            stage2Canvas.Top = -nv;
+            int newValue = stage2VScroll.Value + stage2Wheel.Step(e.Delta, WheelAccumulator.PageDistance(stage2VScroll.LargeChange));
+            newValue = Math.Max(0, Math.Min(maxVal, newValue));
+            stage2VScroll.Value = newValue;
+            stage2Canvas.Top = -newValue;
         };
         // First layout of both stage pages, because their Resize handlers have not fired yet.
         LayoutStage1Content(stage1Canvas, stage1SoundRow);
@@ -1377,19 +1377,19 @@ public partial class MainForm : Form
         // Any viewport 1185 px or taller hides the bar and resets Value to 0.
         Action layoutSettingsViewport = delegate
         {
-            int VW = Math.Max(300, settingsViewport.ClientSize.Width);
-            int VH = Math.Max(1, settingsViewport.ClientSize.Height);
-            bool needs = 1185 > VH;
+            int viewportWidth = Math.Max(300, settingsViewport.ClientSize.Width);
+            int viewportHeight = Math.Max(1, settingsViewport.ClientSize.Height);
+            bool needs = 1185 > viewportHeight;
             settingsVScroll.Visible = needs;
-            int W = Math.Max(300, VW - (needs ? settingsVScroll.Width : 0));
+            int canvasWidth = Math.Max(300, viewportWidth - (needs ? settingsVScroll.Width : 0));
             settingsVScroll.Minimum = 0;
             settingsVScroll.SmallChange = 48;
-            settingsVScroll.LargeChange = Math.Max(1, Math.Min(1185, VH));
-            settingsVScroll.Maximum = Math.Max(0, 1184);
+            settingsVScroll.LargeChange = Math.Max(1, Math.Min(1185, viewportHeight));
+            settingsVScroll.Maximum = 1184;
             int maxVal = Math.Max(0, settingsVScroll.Maximum - settingsVScroll.LargeChange + 1);
             if (!needs) settingsVScroll.Value = 0;
             else if (settingsVScroll.Value > maxVal) settingsVScroll.Value = maxVal;
-            settingsCanvas.SetBounds(0, -settingsVScroll.Value, W, Math.Max(1185, VH));
+            settingsCanvas.SetBounds(0, -settingsVScroll.Value, canvasWidth, Math.Max(1185, viewportHeight));
             // Sends all five settings groups to LayoutSettingsContent after the canvas is resized,
             // so their positions follow the new canvas width.
             LayoutSettingsContent(settingsCanvas, applicationListGroup, profileSettingsGroup, alertSettingsGroup, automationGroup, healthGroup);
@@ -1409,10 +1409,10 @@ public partial class MainForm : Form
         {
             if (!settingsVScroll.Visible) return;
             int maxVal = Math.Max(0, settingsVScroll.Maximum - settingsVScroll.LargeChange + 1);
-            int nv = settingsVScroll.Value + settingsWheel.Step(e.Delta, WheelAccumulator.PageDistance(settingsVScroll.LargeChange));
-            nv = Math.Max(0, Math.Min(maxVal, nv));
-            settingsVScroll.Value = nv;
-            settingsCanvas.Top = -nv;
+            int newValue = settingsVScroll.Value + settingsWheel.Step(e.Delta, WheelAccumulator.PageDistance(settingsVScroll.LargeChange));
+            newValue = Math.Max(0, Math.Min(maxVal, newValue));
+            settingsVScroll.Value = newValue;
+            settingsCanvas.Top = -newValue;
         };
         // Initial layout, because the viewport has not resized yet.
         layoutSettingsViewport();
